@@ -193,7 +193,7 @@ public static class BakimKampanyaSayfasi
                     string tel = musteri.Metin("telefon");
                     eylem.Children.Add(Ui.Buton("Ara", "hayalet", "telefon", () => CY.Arayuz.Ileti.Baglanti("tel:" + tel), "İYS onayı yok: kampanya mesajı gönderilemez, müşteri ararsa randevu açın"));
                 }
-                eylem.Children.Add(Ui.Buton("Randevu oluştur", "ana", "takvim", () => { long yeni = 0; if (KayitIslemleri.Dene(app, () => yeni = Randevu(app, cid, kod))) { KayitIslemleri.Duyur("servis_kaydi", yeni); Gezgin.Sayfa("planlama", new y<string, long>("servis_kaydi", yeni)); } }));
+                eylem.Children.Add(Ui.Buton("Randevu oluştur", "ana", "takvim", () => { long yeni = 0; if (KayitIslemleri.Dene(app, () => yeni = Randevu(app, cid, kod))) { KayitIslemleri.Duyur("servis_kaydi", yeni); Gezgin.Sayfa("planlama", new { v = "servis_kaydi", id = yeni }); } }));
             }
             // Mesaj yanıtı: mevcut mesaj kaydına yazılır (müşteri yanıtı)
             System.Windows.UIElement mesajYanit = Ui.Yazi("—", true, 13, false, true);

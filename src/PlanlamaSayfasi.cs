@@ -4,9 +4,9 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 
 namespace UstaRota;
 
@@ -33,7 +33,7 @@ public static class PlanlamaSayfasi
         // An invalid or missing "tarih" parameter falls back to today; the value is always
         // "yyyy-MM-dd", which the ParseExact calls below rely on.
         var tarih = Ur.TarihGecerli(Ur.Metin(b.Al("tarih")))
-            ?? ALMERO.Veri.Tr.Bugun();
+            ?? CY.Veri.Tr.Bugun();
         // A record is treated as selected only when the view is "servis_kaydi" and the id is
         // numeric; otherwise 0, which matches no record.
         var secili = Ur.Metin(b.Al("v")) == "servis_kaydi" && Cevir.SayisalMi(Ur.Metin(b.Al("id")))
@@ -51,9 +51,9 @@ public static class PlanlamaSayfasi
         var ustOgeler = new List<FrameworkElement> {
             Ui.Buton("‹ Önceki gün", "hayalet", null, () => Git(Ur.GunEkle(tarih, -1))),
             gunGirdi, Ui.Buton("Göster", "ikincil", "takvim", () => Git(gunGirdi.Deger?.ToString("yyyy-MM-dd", Inv) ?? tarih)),
-            Ui.Buton("Bugün", "hayalet", null, () => Git(ALMERO.Veri.Tr.Bugun())),
+            Ui.Buton("Bugün", "hayalet", null, () => Git(CY.Veri.Tr.Bugun())),
             Ui.Buton("Sonraki gün ›", "hayalet", null, () => Git(Ur.GunEkle(tarih, +1))),
-            Ui.Yazi(ALMERO.Veri.Tr.TarihUzun(tarih, true), false, 13, true, false) };
+            Ui.Yazi(CY.Veri.Tr.TarihUzun(tarih, true), false, 13, true, false) };
         if (!Ur.IsGunuMu(app, tarih)) ustOgeler.Add(Ui.Rozet("İş günü değil", "sari"));
         foreach (var o in ustOgeler)
         { o.Margin = new Thickness(0, 4, 10, 4); o.VerticalAlignment = VerticalAlignment.Center; ust.Children.Add(o); }
@@ -75,8 +75,8 @@ public static class PlanlamaSayfasi
         f.Children.Add(Ui.DengeliIzgara(new UIElement[] {
             Ui.Istatistik("Atanmamış iş", atanmamis.Count.ToString(Inv), "telefon", atanmamis.Count > 0 ? "kirmizi" : "gri",
                 alt: atanmamis.Count(s => s.Metin("oncelik") != "normal") + " acil"),
-            Ui.Istatistik("Planlanan iş", planlanan.ToString(Inv), "takvim", "mavi", ALMERO.Veri.Tr.TarihBicim(tarih)),
-            Ui.Istatistik("Kapasite doluluğu", kapasite > 0 ? ALMERO.Veri.Tr.SayiKisa((decimal)planlanan / kapasite * 100m) + " %" : "—", "grafik", "mor",
+            Ui.Istatistik("Planlanan iş", planlanan.ToString(Inv), "takvim", "mavi", CY.Veri.Tr.TarihBicim(tarih)),
+            Ui.Istatistik("Kapasite doluluğu", kapasite > 0 ? CY.Veri.Tr.SayiKisa((decimal)planlanan / kapasite * 100m) + " %" : "—", "grafik", "mor",
                 planlanan + " / " + kapasite + " iş"),
             Ui.Istatistik("Aktif teknisyen", tekns.Count.ToString(Inv), "baret", "turkuaz")
         }, 4, 16, 220));
@@ -121,9 +121,9 @@ public static class PlanlamaSayfasi
             });
             return new object[]
             {
-                Ui.IkiSatir(s.Metin("servis_no"), ALMERO.Veri.Tr.TarihSaatBicim(s["kayit_tarihi"]), true),
+                Ui.IkiSatir(s.Metin("servis_no"), CY.Veri.Tr.TarihSaatBicim(s["kayit_tarihi"]), true),
                 Ui.IkiSatir(app.GorunumAdi("musteri", s.Tam("musteri_id")), s.Metin("ilce"), false),
-                Ui.IkiSatir(Ur.Sec(Ur.CihazTurleri, s.Metin("cihaz_turu")), ALMERO.Veri.Tr.Kisalt(s.Metin("ariza_tanimi"), 50), false),
+                Ui.IkiSatir(Ur.Sec(Ur.CihazTurleri, s.Metin("cihaz_turu")), CY.Veri.Tr.Kisalt(s.Metin("ariza_tanimi"), 50), false),
                 Ui.Yatay(6, Ui.SecimRozeti(app, "servis_kaydi", "oncelik", s["oncelik"]),
                     s.Bos("geri_donus") ? null : Ui.Rozet("Geri dönüş", "kirmizi")),
                 Ui.SecimRozeti(app, "servis_kaydi", "garanti_kapsami", s["garanti_kapsami"]),
@@ -168,7 +168,7 @@ public static class PlanlamaSayfasi
                     Ur.Sec(Ur.Aralik, srv.Metin("planlanan_aralik"), "—"),
                     Ui.Dikey(2, Ui.Yatay(6, Ui.Kalin(srv.Metin("servis_no")), UrArayuz.DurumRozet(srv.Metin("durum"))),
                         Ui.Yazi(musteri?.Metin("ad_soyad") + " · " + srv.Metin("ilce"), false, 12.5, false, true),
-                        Ui.Yazi(Ur.Sec(Ur.CihazTurleri, srv.Metin("cihaz_turu")) + " — " + ALMERO.Veri.Tr.Kisalt(srv.Metin("ariza_tanimi"), 40), true, 11.5, false, true)),
+                        Ui.Yazi(Ur.Sec(Ur.CihazTurleri, srv.Metin("cihaz_turu")) + " — " + CY.Veri.Tr.Kisalt(srv.Metin("ariza_tanimi"), 40), true, 11.5, false, true)),
                     islemler
                 });
             }
@@ -193,7 +193,7 @@ public static class PlanlamaSayfasi
             // red, 4 with 4 is yellow.
             var enErgin = isler.Count > tekKapasite ? "kirmizi" : isler.Count == tekKapasite ? "sari" : "yesil";
             kartlar.Add(Ui.Kart(iceri, t.Metin("ad_soyad") + " · " + isler.Count + " / " + tekKapasite,
-                Ui.Yatay(6, Ui.Rozet(isler.Count > tekKapasite ? "Kapasite aşıldı" : ALMERO.Veri.Tr.Kisalt(t.Metin("bolgeler"), 34), enErgin),
+                Ui.Yatay(6, Ui.Rozet(isler.Count > tekKapasite ? "Kapasite aşıldı" : CY.Veri.Tr.Kisalt(t.Metin("bolgeler"), 34), enErgin),
                     !t.Bos("fgaz_belge_bitis") && string.CompareOrdinal(t.Metin("fgaz_belge_bitis"), tarih) < 0 ? Ui.Rozet("F-gaz belgesi geçersiz", "kirmizi") : null)));
         }
         f.Children.Add(kartlar.Count > 0 ? Ui.Izgara(kartlar, 2, 16, 460)
@@ -261,12 +261,12 @@ public static class PlanlamaSayfasi
     public static void GunlukListe(Uygulama app, Kayit tek, string tarih)
     {
         var isler = Gunluk(app, tek.Id, tarih);
-        var b = BelgeServisi.Yazici(app, "Günlük iş ve rota listesi", tek.Metin("ad_soyad") + " · " + ALMERO.Veri.Tr.TarihBicim(tarih), null,
+        var b = BelgeServisi.Yazici(app, "Günlük iş ve rota listesi", tek.Metin("ad_soyad") + " · " + CY.Veri.Tr.TarihBicim(tarih), null,
             DateTime.ParseExact(tarih, "yyyy-MM-dd", Inv));
         b.Kutu("Teknisyen", k => k.TanimTablosu(new[]
         {
             ("Ad soyad", tek.Metin("ad_soyad")), ("Araç", tek.Metin("arac_plaka")),
-            ("Gün", ALMERO.Veri.Tr.TarihUzun(tarih, true)), ("İş sayısı", isler.Count.ToString(Inv))
+            ("Gün", CY.Veri.Tr.TarihUzun(tarih, true)), ("İş sayısı", isler.Count.ToString(Inv))
         }));
         var satirlar = new List<IReadOnlyList<string>>();
         for (var i = 0; i < isler.Count; i++)
@@ -278,10 +278,10 @@ public static class PlanlamaSayfasi
             {
                 (i + 1).ToString(Inv), Ur.Sec(Ur.Aralik, srv.Metin("planlanan_aralik"), "—"),
                 "**" + BelgeBicim.Kacis(srv.Metin("servis_no")) + "**\n" + BelgeBicim.Kacis(app.Goster("servis_kaydi", "garanti_kapsami", srv["garanti_kapsami"])),
-                BelgeBicim.Kacis(musteri?.Metin("ad_soyad")) + "\n" + ALMERO.Veri.Tr.TelefonBicim(musteri?.Metin("telefon")),
+                BelgeBicim.Kacis(musteri?.Metin("ad_soyad")) + "\n" + CY.Veri.Tr.TelefonBicim(musteri?.Metin("telefon")),
                 BelgeBicim.Kacis(Ur.Adres(app, srv)),
                 BelgeBicim.Kacis(Ur.CihazEtiket(app, cihaz)) + (cihaz != null && !cihaz.Bos("seri_no") ? "\nSN " + BelgeBicim.Kacis(cihaz.Metin("seri_no")) : ""),
-                BelgeBicim.Kacis(ALMERO.Veri.Tr.Kisalt(srv.Metin("ariza_tanimi"), 120)) + (srv.Bos("hata_kodu") ? "" : " (" + BelgeBicim.Kacis(srv.Metin("hata_kodu")) + ")"),
+                BelgeBicim.Kacis(CY.Veri.Tr.Kisalt(srv.Metin("ariza_tanimi"), 120)) + (srv.Bos("hata_kodu") ? "" : " (" + BelgeBicim.Kacis(srv.Metin("hata_kodu")) + ")"),
                 ""
             });
         }
@@ -290,6 +290,6 @@ public static class PlanlamaSayfasi
         b.Tablo(new[] { "#", "Saat", "Servis", "Müşteri", "Adres", "Cihaz", "Arıza", "Not / imza" }, satirlar,
             genislik: new[] { 0.4f, 1.1f, 1.5f, 1.6f, 2.2f, 1.7f, 2.4f, 1.8f }, satirYuksekligi: 30);
         b.Imzalar("Teslim eden (operatör)", "Teknisyen");
-        DisaAktar.Pdf(app, b, "gunluk-liste-" + ALMERO.Veri.Tr.KisaAdYap(tek.Metin("ad_soyad"), "-") + "-" + tarih);
+        DisaAktar.Pdf(app, b, "gunluk-liste-" + CY.Veri.Tr.KisaAdYap(tek.Metin("ad_soyad"), "-") + "-" + tarih);
     }
 }

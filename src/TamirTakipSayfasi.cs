@@ -115,7 +115,7 @@ public static class TamirTakipSayfasi
 
         var tablo = Ui.Tablo(new[] { new TabloSutunu("Servis", false, "Auto"), new TabloSutunu("Müşteri / cihaz", false, "1.4*", 150), new TabloSutunu("Durum", false, "Auto"),
             new TabloSutunu("Azami süre", false, "Auto"), new TabloSutunu("Kalan", false, "Auto"), new TabloSutunu("Parça siparişi", false, "1.4*", 170), new TabloSutunu("Son bilgilendirme", false, "Auto"), new TabloSutunu(string.Empty, false, "Auto") },
-            satirlar, acilis: i => Gezgin.Ac("servis_kaydi", liste[i].S.Id), bosMesaj: "Bu süzgeçte açık iş yok.");
+            satirlar, tikAc: i => Gezgin.Ac("servis_kaydi", liste[i].S.Id), bos: "Bu süzgeçte açık iş yok.");
         panel.Children.Add(Ui.Kart(tablo));
         panel.Children.Add(Ui.Ipucu("Azami tamir süresi garanti içinde arıza bildiriminden, garanti dışında cihazın servise teslim alınmasından (yerinde serviste ilk ziyaretten) başlar; hafta sonu"
             + (app.SektorAyarBool("cumartesi_is_gunu") ? " (Pazar)" : "") + " ve ayarlardaki resmi tatiller sayılmaz. Parça bekleyen işte "

@@ -96,7 +96,7 @@ public static class Ur
 
     // ───────── Ayarlar ─────────
     /// <summary>Sözlükten anahtarın değerini okur; anahtar yoksa yedeği döner.</summary>
-    public static string Sec(Dictionary<string, string> s, string? anahtar, string yedek) =>
+    public static string Sec(Dictionary<string, string> s, string? anahtar, string yedek = "") =>
         anahtar != null && s.TryGetValue(anahtar, out var deger) ? deger : yedek;
     public static decimal Yuvarla(decimal x, int basamak) => decimal.Round(x, basamak, MidpointRounding.AwayFromZero);
     /// <summary>Değeri kırpılmış metne çevirir (null → boş).</summary>

@@ -132,7 +132,7 @@ public static class UrArayuz
             // the record.
             long id = c.Id;
             govde.Children.Add(Ui.Buton("Arıza kaydı aç", "ana", "ekle",
-                () => Gezgin.Sayfa("hizli-kayit", new CihazdanIs<long>(id))));
+                () => Gezgin.Sayfa("hizli-kayit", new { cihaz = id })));
         }
         return Ui.Bolum("Cihaz özeti", govde);
     }
@@ -157,7 +157,7 @@ public static class UrArayuz
         {
             string tel = m.Metin("telefon");
             govde.Children.Add(Ui.Buton("Arıza kaydı aç", "ana", "ekle",
-                () => Gezgin.Sayfa("hizli-kayit", new TelefondanIs<string>(tel))));
+                () => Gezgin.Sayfa("hizli-kayit", new { q = tel })));
         }
         return Ui.Bolum("Müşteri özeti", govde);
     }
@@ -194,7 +194,7 @@ public static class UrArayuz
             // unit stay empty. The quantity is still shown.
             satirlar.Add([p?.Metin("stok_kodu"), p?.MetinVeyaNull("ad") ?? $"#{pid}", Ui.ZenginYazi((Tr.SayiKisa(mik), true), $" {p?.Metin("birim")}")]);
         }
-        return Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Stok kodu"), "Parça", new TabloSutunu("Miktar", Saga: true) },
+        return Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Stok kodu"), "Parça", new TabloSutunu("Miktar", saga: true) },
             satirlar, tikAc: i => Gezgin.Ac("parca", idler[i]));
     }
 
@@ -217,7 +217,7 @@ public static class UrArayuz
 
         var govde = Ui.Dikey(10,
             satirlar.Count > 0
-                ? Ui.Tablo(new TabloSutunu[] { "Depo", new TabloSutunu("Tür"), new TabloSutunu("Miktar", Saga: true) }, satirlar)
+                ? Ui.Tablo(new TabloSutunu[] { "Depo", new TabloSutunu("Tür"), new TabloSutunu("Miktar", saga: true) }, satirlar)
                 : Ui.Bos("Hiçbir depoda stok yok.", "depo"));
         // The warning needs a positive minimum, so parts with min_stok of zero never raise it.
         // Stock exactly equal to the minimum already counts as critical.

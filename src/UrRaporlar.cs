@@ -196,7 +196,7 @@ public static class UrRaporlar
                 Tr.TarihBicim(s["azami_baslangic"]), Tr.TarihBicim(s["azami_bitis"]), neden };
         }).ToList();
         var asanTablo = Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Servis", false, "Auto"), "Müşteri", "Durum", new TabloSutunu("Başlangıç", false, "Auto"), new TabloSutunu("Azami bitiş", false, "Auto"), "Neden" },
-            asanSatir, bos: "Süresi aşan iş yok.", onTikla: i => { Gezgin.Ac("servis_kaydi", asanlar[i].Id); });
+            asanSatir, bos: "Süresi aşan iş yok.", tikAc: i => { Gezgin.Ac("servis_kaydi", asanlar[i].Id); });
         return Ui.Dikey(16, DonemFormu(b, bas, bit), Ui.Kart(ozetTablo, "Marka bazında azami süre uyumu"), Ui.Kart(asanTablo, "Süresi aşan işler (dönemde teslim edilen + şu an açık olan)"));
     }
     /// <summary>

@@ -155,41 +155,41 @@ public sealed class UstaRotaSektoru : ArayuzSektoru
         // A zero id means the query found no technician with a user account, so the scenario is
         // skipped; the same zero check guards every lookup below.
         if (murat != 0)
-            yield return new EkranSenaryosu("sayfa-saha-teknisyen", "s:saha", new { teknisyen = murat });
+            yield return new EkranSenaryosu("sayfa-saha-teknisyen", "s:saha", new { tek = murat });
         var yolda = app.Db.DegerTam(
             "SELECT `teknisyen_id` FROM `servis_kaydi` WHERE `planlanan_tarih` = ? AND `durum` = 'yolda' AND `teknisyen_id` IS NOT NULL ORDER BY `rota_sira` LIMIT 1", Tr.Bugun());
         // Skipped when the en-route technician is the one already shown, so the same saha page is
         // not captured twice under two names.
         if (yolda != 0 && yolda != murat)
-            yield return new EkranSenaryosu("sayfa-saha-yolda", "s:saha", new { teknisyen = yolda });
+            yield return new EkranSenaryosu("sayfa-saha-yolda", "s:saha", new { tek = yolda });
         var bitmis = app.Db.DegerTam(
             "SELECT `teknisyen_id` FROM `servis_kaydi` WHERE `planlanan_tarih` = ? AND `durum` = 'teslim_edildi' AND `teknisyen_id` IS NOT NULL ORDER BY `rota_sira` LIMIT 1", Tr.Bugun());
         if (bitmis != 0 && bitmis != murat)
-            yield return new EkranSenaryosu("sayfa-saha-tamamlanan", "s:saha", new { teknisyen = bitmis });
+            yield return new EkranSenaryosu("sayfa-saha-tamamlanan", "s:saha", new { tek = bitmis });
         // A null value with a "!=" key asks for records where the field is set, so the scenario
         // gets a technician and a planned date to fill its parameters.
         var tut = app.Listele("servis_kaydi", new Kosul { ["durum"] = "atolyede", ["teknisyen_id !="] = null, ["planlanan_tarih !="] = null }, "id ASC", 1).FirstOrDefault();
         if (tut != null)
-            yield return new EkranSenaryosu("sayfa-saha-is-bitir", "s:saha", new { teknisyen = tut.Tam("teknisyen_id"), tarih = tut.Metin("planlanan_tarih"), bitir = tut.Id });
+            yield return new EkranSenaryosu("sayfa-saha-is-bitir", "s:saha", new { tek = tut.Tam("teknisyen_id"), tarih = tut.Metin("planlanan_tarih"), acik = tut.Id });
         var cihaz = app.Db.DegerTam("SELECT `cihaz_id` FROM `servis_kaydi` WHERE `durum` IN ('teslim_edildi','kapandi') ORDER BY `teslim_tarihi` DESC LIMIT 1");
         if (cihaz != 0)
             yield return new EkranSenaryosu("sayfa-hizli-kayit-cihaz", "s:hizli-kayit", new { cihaz });
         var yeni = app.Db.DegerTam("SELECT `id` FROM `servis_kaydi` WHERE `durum` = 'yeni' ORDER BY `kayit_tarihi` DESC LIMIT 1");
         if (yeni != 0)
             yield return new EkranSenaryosu("sayfa-hizli-kayit-sonuc", "s:hizli-kayit", new { sonuc = yeni });
-        yield return new EkranSenaryosu("sayfa-hizli-kayit-arama", "s:hizli-kayit", new { ara = "Vaillant" });
+        yield return new EkranSenaryosu("sayfa-hizli-kayit-arama", "s:hizli-kayit", new { q = "Vaillant" });
         var fis = app.Listele("servis_kaydi", new Kosul { ["durum"] = new[] { "teslim_edildi", "kapandi" } }, "teslim_tarihi DESC", 1).FirstOrDefault();
         // The verification code is derived from the same record it checks, so the scenario shows a
         // code that should match.
         if (fis != null)
-            yield return new EkranSenaryosu("sayfa-hizli-kayit-dogrula", "s:hizli-kayit", new { servis_no = fis.Metin("servis_no"), kod = Ur.DogrulamaKodu(app, fis) });
-        yield return new EkranSenaryosu("sayfa-tamir-takip-parca", "s:tamir-takip", new { sekme = "parca" });
-        yield return new EkranSenaryosu("sayfa-bakim-kampanya-kombi", "s:bakim-kampanya", new { tur = "kombi", hepsi = "1" });
+            yield return new EkranSenaryosu("sayfa-hizli-kayit-dogrula", "s:hizli-kayit", new { dno = fis.Metin("servis_no"), dkod = Ur.DogrulamaKodu(app, fis) });
+        yield return new EkranSenaryosu("sayfa-tamir-takip-parca", "s:tamir-takip", new { f = "parca" });
+        yield return new EkranSenaryosu("sayfa-bakim-kampanya-kombi", "s:bakim-kampanya", new { sezon = "kombi", bakimsiz = "1" });
         // This repeats the newest-new-record query above; both scenarios open on the same record
         // when one exists.
         var takvimKaydi = app.Db.DegerTam("SELECT `id` FROM `servis_kaydi` WHERE `durum` = 'yeni' ORDER BY `kayit_tarihi` DESC LIMIT 1");
         if (takvimKaydi != 0)
-            yield return new EkranSenaryosu("sayfa-planlama-secili", "s:planlama", new { tablo = "servis_kaydi", id = takvimKaydi });
+            yield return new EkranSenaryosu("sayfa-planlama-secili", "s:planlama", new { v = "servis_kaydi", id = takvimKaydi });
         var bekleyen = app.Db.DegerTam("SELECT `id` FROM `servis_kaydi` WHERE `durum` = 'parca_bekliyor' ORDER BY `id` LIMIT 1");
         if (bekleyen != 0)
             yield return new EkranSenaryosu("liste-servis-parca-bekleyen", "v:servis_kaydi", bekleyen);
