@@ -58,12 +58,8 @@ public sealed class Uygulama : IDisposable
         var app = new Uygulama(dosya, d, sema);
         app.Db.Sorgu("CREATE TABLE IF NOT EXISTS `ayar` (`anahtar` TEXT PRIMARY KEY, `deger` TEXT)");
         foreach (var v in sema.Varliklar)
-        {
-            app.Db.Sorgu($"CREATE TABLE IF NOT EXISTS `{v.Ad}` (`id` INTEGER PRIMARY KEY AUTOINCREMENT)");
-            var var = app.Db.Satirlar($"PRAGMA table_info(`{v.Ad}`)").Select(s => s.Metin("name")).ToHashSet(StringComparer.Ordinal);
-            foreach (var a in v.Kolonlar.Where(a => !var.Contains(a.Ad)))
-                app.Db.Sorgu($"ALTER TABLE `{v.Ad}` ADD COLUMN `{a.Ad}` " + (a.Tur switch { "tam" or "onay" or "iliski" => "INTEGER", "ondalik" or "para" => "REAL", _ => "TEXT" }));
-        }
+            app.Db.Sorgu($"CREATE TABLE IF NOT EXISTS `{v.Ad}` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, "
+                + string.Join(", ", v.Kolonlar.Select(a => $"`{a.Ad}` " + (a.Tur switch { "tam" or "onay" or "iliski" => "INTEGER", "ondalik" or "para" => "REAL", _ => "TEXT" }))) + ")");
         foreach (var b in d.Baslangiclar) b(app);
         return app;
     }
@@ -222,11 +218,10 @@ public sealed class Uygulama : IDisposable
             if (t.Alan("kalan_tutar") != null && t.Alan("genel_toplam") != null && t.Alan("tahsil_edilen") != null)
                 k["kalan_tutar"] = decimal.Round(k.Ondalik("genel_toplam") - k.Ondalik("tahsil_edilen"), 2);
             // 6. the row, its number and its lines
+            if (eski == null && t.NumaraAlani != null && Cevir.NullVeyaBos(k[t.NumaraAlani])) k[t.NumaraAlani] = Numara(t);
             var kolonlar = t.Kolonlar.Where(a => k.ContainsKey(a.Ad)).Select(a => a.Ad).ToList();
             if (eski == null)
             {
-                if (t.NumaraAlani != null && Cevir.NullVeyaBos(k[t.NumaraAlani])) k[t.NumaraAlani] = Numara(t);
-                kolonlar = t.Kolonlar.Where(a => k.ContainsKey(a.Ad)).Select(a => a.Ad).ToList();
                 Db.Sorgu(kolonlar.Count == 0 ? $"INSERT INTO `{t.Ad}` DEFAULT VALUES"
                     : $"INSERT INTO `{t.Ad}` ({string.Join(", ", kolonlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", kolonlar.Select(_ => "?"))})",
                     [.. kolonlar.Select(a => k[a])]);
