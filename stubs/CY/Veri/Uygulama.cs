@@ -197,8 +197,7 @@ public sealed class Uygulama : IDisposable
                 k = new Kayit(kayit) { Id = 0 };
                 foreach (var a in t.Kolonlar.Where(a => a.Varsayilan != null && Cevir.NullVeyaBos(k[a.Ad])))
                     k[a.Ad] = a.Varsayilan switch { ":simdi" => Tr.Simdi(), ":bugun" => Tr.Bugun(), var d => d };
-                foreach (var (a, f) in Davranis.Varsayilanlar.GetValueOrDefault(v) ?? [])
-                    if (Cevir.NullVeyaBos(k[a])) k[a] = f(this);
+                Varsayilanlar(v, k);
             }
             // 2. required fields and phone digits
             foreach (var a in t.Kolonlar.Where(a => a.Tur == "telefon" && k[a.Ad] is string))
@@ -252,8 +251,7 @@ public sealed class Uygulama : IDisposable
     /// <summary>Line amounts and the header totals (2 decimals).</summary>
     void Toplamlar(VarlikTanimi t, Kayit k, List<Kayit> satirlar)
     {
-        foreach (var (a, f) in Davranis.Varsayilanlar.GetValueOrDefault(t.Kalemler!.Varlik) ?? [])
-            foreach (var s in satirlar.Where(s => Cevir.NullVeyaBos(s[a]))) s[a] = f(this);
+        foreach (var s in satirlar) Varsayilanlar(t.Kalemler!.Varlik, s);
         decimal brut = 0, ara = 0, kdv = 0;
         foreach (var s in satirlar)
         {
@@ -313,10 +311,13 @@ public sealed class Uygulama : IDisposable
     public bool IslemIzinli(string v, int no, Kayit k) => !Davranis.IslemKosullari.TryGetValue((v, no), out var f) || f(k, this);
 
     /// <summary>A new line item with its defaults filled.</summary>
-    public Kayit YeniKalem(string kalemVarligi)
+    public Kayit YeniKalem(string kalemVarligi) => Varsayilanlar(kalemVarligi, new Kayit());
+
+    /// <summary>Fills the empty fields that the sector gives a default (Varsayilan).</summary>
+    Kayit Varsayilanlar(string v, Kayit k)
     {
-        var k = new Kayit();
-        foreach (var (a, f) in Davranis.Varsayilanlar.GetValueOrDefault(kalemVarligi) ?? []) k[a] = f(this);
+        foreach (var (a, f) in Davranis.Varsayilanlar.GetValueOrDefault(v) ?? [])
+            if (Cevir.NullVeyaBos(k[a])) k[a] = f(this);
         return k;
     }
 }
