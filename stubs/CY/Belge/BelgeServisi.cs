@@ -1,5 +1,4 @@
 // Stand-in for the maker's CY platform (CY.Belge): written from what UstaRota's code calls.
-using System.Globalization;
 using CY.Veri;
 using MigraDocCore.DocumentObjectModel;
 
@@ -40,7 +39,7 @@ public static class BelgeServisi
         Bicim(satir.Cells[0].AddParagraph(), "**" + baslik + "**", 14);
         if (!string.IsNullOrEmpty(altBaslik)) Bicim(satir.Cells[0].AddParagraph(), altBaslik, 9);
         if (!string.IsNullOrEmpty(belgeNo)) Bicim(satir.Cells[1].AddParagraph(), "No: **" + belgeNo + "**", 9);
-        Bicim(satir.Cells[1].AddParagraph(), (tarih ?? Saat.Simdi).ToString("dd.MM.yyyy", CultureInfo.InvariantCulture), 9);
+        Bicim(satir.Cells[1].AddParagraph(), Tr.TarihBicim(tarih ?? Saat.Simdi), 9);
 
         var alt = bolum.Footers.Primary.AddParagraph();
         alt.Format.Alignment = ParagraphAlignment.Right;
