@@ -57,6 +57,7 @@ public class BelgeTests
         var murat = o.App.Bul("teknisyen", o.Teknisyen("Murat Yılmaz"))!;
         PlanlamaSayfasi.GunlukListe(o.App, murat, Tr.Bugun());
         var pdf = Path.Combine(Path.GetDirectoryName(o.App.Dosya)!, "belgeler", "gunluk-liste-murat-yilmaz-" + Tr.Bugun() + ".pdf");
+        Assert.Equal(("bilgi", "Belge kaydedildi: " + pdf), o.App.Bildirimler[^1]);
         var m = Metin(pdf);
         var isler = o.App.Listele("servis_kaydi", new Kosul { ["teknisyen_id"] = murat.Id, ["planlanan_tarih"] = Tr.Bugun() }, "rota_sira ASC");
         Assert.Equal(2, isler.Count);

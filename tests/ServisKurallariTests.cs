@@ -23,6 +23,11 @@ public class ServisKurallariTests
         Assert.Equal((1000m, 900m, 180m, 1080m, 1080m), (s.Ondalik("brut_toplam"), s.Ondalik("ara_toplam"), s.Ondalik("kdv_toplam"), s.Ondalik("genel_toplam"), s.Ondalik("kalan_tutar")));
         Assert.All(o.App.Kalemler("servis_kaydi", id), k => Assert.Equal(20m, k.Ondalik("kdv_orani")));
         Assert.Equal(Ur.IsGunuEkle(o.App, Ur.Gun(s.Metin("kayit_tarihi")), 20), s.Metin("azami_bitis"));
+        // A line without a type is labour (schema default); 12,25 at 10 % VAT rounds half away from zero to 1,23.
+        var ikinci = o.App.Kaydet("servis_kaydi", new Kayit { ["cihaz_id"] = cihaz, ["ariza_tanimi"] = "x", ["garanti_kapsami"] = "garanti_disi", ["ucret_onayi"] = "onaylandi" }, null,
+            [new Kayit { ["aciklama"] = "Tespit", ["miktar"] = 1, ["birim_fiyat"] = 12.25m, ["kdv_orani"] = 10 }], Sessiz);
+        var kalem = o.App.Kalemler("servis_kaydi", ikinci).Single();
+        Assert.Equal(("iscilik", 1.23m, 13.48m), (kalem.Metin("kalem_turu"), kalem.Ondalik("kdv_tutari"), o.Servis(ikinci).Ondalik("genel_toplam")));
 
         // Saving without lines keeps the stored lines and totals.
         o.App.Kaydet("servis_kaydi", new Kayit { ["notlar"] = "not" }, id, null, Sessiz);
@@ -42,6 +47,9 @@ public class ServisKurallariTests
         var m = o.App.Kaydet("musteri", new Kayit { ["ad_soyad"] = "Deneme", ["telefon"] = "0 (532) 765-43-21" }, null, null, Sessiz);
         Assert.Equal("05327654321", o.App.Bul("musteri", m)!.Metin("telefon"));
         Assert.Single(o.App.Listele("musteri", new Kosul { ["telefon ara"] = "5327654321" }));
+        // "ara" compares in Turkish lower case, so either case finds "Ayşe Çelik".
+        Assert.Single(o.App.Listele("musteri", new Kosul { ["ad_soyad ara"] = "çelik" }));
+        Assert.Single(o.App.Listele("musteri", new Kosul { ["ad_soyad ara"] = "AYŞE" }));
     }
 
     [Fact]
@@ -165,7 +173,8 @@ public class ServisKurallariTests
         // Action 0 (field screen) needs an open, assigned job; action 1 (planning) only yeni/planlandi.
         Assert.Equal((false, true), (o.App.IslemIzinli("servis_kaydi", 0, yeni), o.App.IslemIzinli("servis_kaydi", 1, yeni)));
         Assert.Equal((false, false), (o.App.IslemIzinli("servis_kaydi", 0, teslim), o.App.IslemIzinli("servis_kaydi", 1, teslim)));
-        Assert.Equal(20m, Cevir.Ondalik(o.App.YeniKalem("servis_kalem")["kdv_orani"]));
+        var yeniKalem = o.App.YeniKayit("servis_kalem");
+        Assert.Equal((20m, "iscilik"), (Cevir.Ondalik(yeniKalem["kdv_orani"]), yeniKalem.Metin("kalem_turu")));
         var hakan = o.App.ListeSatirlari("teknisyen").Single(r => r.Kayit.Metin("ad_soyad") == "Hakan Demir");
         Assert.Equal("kirmizi", hakan.Renk);
         Assert.Equal("Garanti içi", o.App.Goster("cihaz", "garanti_durumu", "garanti_ici"));

@@ -190,11 +190,7 @@ internal sealed class MetinAlani : StackPanel
     public TextBox Kutu { get; }
 
     /// <summary>The text (never null).</summary>
-    public string Deger
-    {
-        get => Kutu.Text;
-        set => Kutu.Text = value ?? string.Empty;
-    }
+    public string Deger => Kutu.Text;
 }
 
 /// <summary>A labelled number box; <see cref="Deger"/> is null when empty, not a number or out of range.</summary>
@@ -220,13 +216,6 @@ internal class SayiAlani : StackPanel
         satir.Children.Add(AlanYardim.Ipuculu(Kutu, ipucu));
         Children.Add(satir);
         Deger = deger;
-        Kutu.LostFocus += (_, _) => Bicimle();
-        Kutu.TextChanged += (_, _) =>
-        {
-            // A text that reads as no number (or one out of range) is framed red.
-            if (Kutu.Text.Trim().Length > 0 && Deger == null) Kutu.BorderBrush = Renkler.On("kirmizi");
-            else Kutu.ClearValue(Control.BorderBrushProperty);
-        };
     }
 
     public TextBox Kutu { get; }
@@ -239,7 +228,7 @@ internal class SayiAlani : StackPanel
         get
         {
             if (AlanYardim.Sayi(Kutu.Text) is not { } d) return null;
-            d = decimal.Round(d, Basamak);
+            d = decimal.Round(d, Basamak, MidpointRounding.AwayFromZero);
             return d < enAz || d > enCok ? null : d;
         }
         set => Kutu.Text = value is { } d ? Metin(d) : string.Empty;
@@ -247,12 +236,7 @@ internal class SayiAlani : StackPanel
 
     string Metin(decimal d) => SabitBasamak
         ? d.ToString("F" + Basamak.ToString(CultureInfo.InvariantCulture), Bicim.Kultur)
-        : decimal.Round(d, Basamak).ToString("0." + new string('#', Basamak), Bicim.Kultur);
-
-    void Bicimle()
-    {
-        if (Deger is { } d) Kutu.Text = Metin(d);
-    }
+        : decimal.Round(d, Basamak, MidpointRounding.AwayFromZero).ToString("0." + new string('#', Basamak), Bicim.Kultur);
 }
 
 /// <summary>A money box: two decimals, shown with ₺.</summary>
@@ -292,11 +276,7 @@ internal sealed class OnayAlani : CheckBox
         VerticalAlignment = VerticalAlignment.Center;
     }
 
-    public bool Deger
-    {
-        get => IsChecked == true;
-        set => IsChecked = value;
-    }
+    public bool Deger => IsChecked == true;
 }
 
 /// <summary>A labelled date picker (Turkish date format).</summary>
@@ -311,9 +291,5 @@ internal sealed class TarihAlani : StackPanel
 
     public DatePicker Kutu { get; }
 
-    public DateTime? Deger
-    {
-        get => Kutu.SelectedDate;
-        set => Kutu.SelectedDate = value;
-    }
+    public DateTime? Deger => Kutu.SelectedDate;
 }

@@ -43,31 +43,20 @@ public static class Gezgin
         Kabuk?.ListeAc(v, kosul);
     }
 
-    /// <summary>Makes the document registered under <paramref name="anahtar"/> for the record and opens it;
+    /// <summary>Makes the document registered under <paramref name="anahtar"/> for the record and opens it (DisaAktar.Pdf);
     /// returns the PDF path, or null when the document's condition refused (an error notice is shown).</summary>
     public static string? Yazdir(string v, long id, string anahtar)
     {
         var app = Uygulama ?? throw new InvalidOperationException("Gezgin.Uygulama is not set.");
-        string yol;
         try
         {
-            yol = CY.Belge.BelgeServisi.Uret(app, v, id, anahtar);
+            return CY.Belge.BelgeServisi.Uret(app, v, id, anahtar);
         }
         catch (Hata h)
         {
             app.Bildir("hata", h.Message);
             return null;
         }
-        try
-        {
-            Process.Start(new ProcessStartInfo(yol) { UseShellExecute = true });
-        }
-        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or PlatformNotSupportedException)
-        {
-            // No program opens PDFs here: the file is still written, so say where it is.
-            app.Bildir("bilgi", "Belge kaydedildi: " + yol);
-        }
-        return yol;
     }
 
     /// <summary>Page parameters as text: the public properties of an object (an anonymous one usually) or the

@@ -77,15 +77,12 @@ public sealed class SayfaBaglami
 {
     readonly Action<SayfaBaglami> yenile;
 
-    public SayfaBaglami(string anahtar, Dictionary<string, string>? parametreler, Action<SayfaBaglami> yenile)
+    public SayfaBaglami(Dictionary<string, string>? parametreler, Action<SayfaBaglami> yenile)
     {
-        Anahtar = anahtar;
         Parametreler = new Dictionary<string, string>(parametreler ?? new Dictionary<string, string>(), StringComparer.Ordinal);
         this.yenile = yenile;
     }
 
-    /// <summary>Page or report key.</summary>
-    public string Anahtar { get; }
     public Dictionary<string, string> Parametreler { get; }
 
     /// <summary>The parameter's value, else <paramref name="yedek"/>.</summary>

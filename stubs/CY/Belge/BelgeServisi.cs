@@ -23,7 +23,6 @@ public static class BelgeServisi
         ps.TopMargin = Unit.FromCentimeter(3.2);
         ps.BottomMargin = Unit.FromCentimeter(1.8);
         ps.HeaderDistance = Unit.FromCentimeter(1);
-        ps.FooterDistance = Unit.FromCentimeter(0.8);
         var genislik = Unit.FromCentimeter(21 - 2 * 1.5).Point;
 
         // Header: firm, title and subtitle on the left; number and date on the right.
@@ -40,15 +39,6 @@ public static class BelgeServisi
         if (!string.IsNullOrEmpty(altBaslik)) Bicim(satir.Cells[0].AddParagraph(), altBaslik, 9);
         if (!string.IsNullOrEmpty(belgeNo)) Bicim(satir.Cells[1].AddParagraph(), "No: **" + belgeNo + "**", 9);
         Bicim(satir.Cells[1].AddParagraph(), Tr.TarihBicim(tarih ?? Saat.Simdi), 9);
-
-        var alt = bolum.Footers.Primary.AddParagraph();
-        alt.Format.Alignment = ParagraphAlignment.Right;
-        alt.Format.Font.Size = 7;
-        alt.Format.Font.Color = Colors.Gray;
-        alt.AddText("Sayfa ");
-        alt.AddPageField();
-        alt.AddText(" / ");
-        alt.AddNumPagesField();
         return new BelgeYazici(belge, bolum.Elements, genislik);
     }
 

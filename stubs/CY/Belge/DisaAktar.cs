@@ -1,4 +1,5 @@
 // Stand-in for the maker's CY platform (CY.Belge): written from what UstaRota's code calls.
+using System.Diagnostics;
 using System.IO;
 using CY.Veri;
 using MigraDocCore.Rendering;
@@ -9,7 +10,7 @@ namespace CY.Belge;
 /// <summary>Renders documents to PDF files in the "belgeler" folder next to the database.</summary>
 public static class DisaAktar
 {
-    /// <summary>Renders <paramref name="yazici"/> to "belgeler/&lt;ad&gt;.pdf" beside app.Dosya and returns the full path.</summary>
+    /// <summary>Renders <paramref name="yazici"/> to "belgeler/&lt;ad&gt;.pdf" beside app.Dosya, opens it and returns the full path.</summary>
     public static string Pdf(Uygulama app, BelgeYazici yazici, string ad)
     {
         YaziTipi.Kur();
@@ -21,6 +22,15 @@ public static class DisaAktar
         r.PdfDocument.Info.Title = yazici.Belge.Info.Title;
         r.PdfDocument.Info.Author = app.Ayar("firma_adi") ?? string.Empty;
         r.PdfDocument.Save(yol);
+        try
+        {
+            Process.Start(new ProcessStartInfo(yol) { UseShellExecute = true });
+        }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or PlatformNotSupportedException)
+        {
+            // No program opens PDFs here: the file is still written, so say where it is.
+            app.Bildir("bilgi", "Belge kaydedildi: " + yol);
+        }
         return yol;
     }
 

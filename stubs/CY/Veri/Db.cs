@@ -15,6 +15,7 @@ public sealed class Db : IDisposable
     {
         _baglanti = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dosya, Pooling = false }.ToString());
         _baglanti.Open();
+        _baglanti.CreateFunction("tr_kucuk", (string? s) => s == null ? null : Tr.TrKucuk(s));
         Sorgu("PRAGMA foreign_keys = OFF");
     }
 

@@ -113,7 +113,8 @@ public sealed class Uygulama : IDisposable
             var alan = $"`{k[0]}`";
             var op = k.Length > 1 ? k[1].Trim() : "=";
             var deger = Ozel(ham);
-            if (op == "ara") { parcalar.Add(alan + " LIKE ?"); p.Add("%" + Cevir.Metin(deger) + "%"); }
+            // Both sides in Turkish lower case (tr_kucuk, see Db): SQLite's LIKE folds ASCII letters only.
+            if (op == "ara") { parcalar.Add($"tr_kucuk({alan}) LIKE ?"); p.Add("%" + Tr.TrKucuk(Cevir.Metin(deger)) + "%"); }
             else if (deger == null) parcalar.Add(alan + (op == "!=" ? " IS NOT NULL" : " IS NULL"));
             else if (deger is IEnumerable liste and not string)
             {
@@ -194,10 +195,7 @@ public sealed class Uygulama : IDisposable
             }
             else
             {
-                k = new Kayit(kayit) { Id = 0 };
-                foreach (var a in t.Kolonlar.Where(a => a.Varsayilan != null && Cevir.NullVeyaBos(k[a.Ad])))
-                    k[a.Ad] = a.Varsayilan switch { ":simdi" => Tr.Simdi(), ":bugun" => Tr.Bugun(), var d => d };
-                Varsayilanlar(v, k);
+                k = Varsayilanlar(v, new Kayit(kayit) { Id = 0 });
             }
             // 2. required fields and phone digits
             foreach (var a in t.Kolonlar.Where(a => a.Tur == "telefon" && k[a.Ad] is string))
@@ -215,7 +213,7 @@ public sealed class Uygulama : IDisposable
             foreach (var f in Davranis.KaydetOnceler.GetValueOrDefault(v) ?? []) k = f(k, eski, this, satirlar);
             // 5. balance
             if (t.Alan("kalan_tutar") != null && t.Alan("genel_toplam") != null && t.Alan("tahsil_edilen") != null)
-                k["kalan_tutar"] = decimal.Round(k.Ondalik("genel_toplam") - k.Ondalik("tahsil_edilen"), 2);
+                k["kalan_tutar"] = Yuvarla(k.Ondalik("genel_toplam") - k.Ondalik("tahsil_edilen"));
             // 6. the row, its number and its lines
             if (eski == null && t.NumaraAlani != null && Cevir.NullVeyaBos(k[t.NumaraAlani])) k[t.NumaraAlani] = Numara(t);
             var kolonlar = t.Kolonlar.Where(a => k.ContainsKey(a.Ad)).Select(a => a.Ad).ToList();
@@ -248,6 +246,9 @@ public sealed class Uygulama : IDisposable
         return sonuc;
     }
 
+    /// <summary>2 decimals, half away from zero (as the sector rounds).</summary>
+    static decimal Yuvarla(decimal x) => decimal.Round(x, 2, MidpointRounding.AwayFromZero);
+
     /// <summary>Line amounts and the header totals (2 decimals).</summary>
     void Toplamlar(VarlikTanimi t, Kayit k, List<Kayit> satirlar)
     {
@@ -255,13 +256,13 @@ public sealed class Uygulama : IDisposable
         decimal brut = 0, ara = 0, kdv = 0;
         foreach (var s in satirlar)
         {
-            var tutar = decimal.Round(s.Ondalik("miktar") * s.Ondalik("birim_fiyat") * (1 - s.Ondalik("iskonto_yuzde") / 100m), 2);
+            var tutar = Yuvarla(s.Ondalik("miktar") * s.Ondalik("birim_fiyat") * (1 - s.Ondalik("iskonto_yuzde") / 100m));
             var ucretli = s.Bos("garanti_kapsaminda") ? tutar : 0m;
-            var vergi = decimal.Round(ucretli * s.Ondalik("kdv_orani") / 100m, 2);
+            var vergi = Yuvarla(ucretli * s.Ondalik("kdv_orani") / 100m);
             s["tutar"] = tutar; s["ucretli_tutar"] = ucretli; s["kdv_tutari"] = vergi;
             brut += tutar; ara += ucretli; kdv += vergi;
         }
-        k["brut_toplam"] = brut; k["ara_toplam"] = ara; k["kdv_toplam"] = kdv; k["genel_toplam"] = decimal.Round(ara + kdv, 2);
+        k["brut_toplam"] = brut; k["ara_toplam"] = ara; k["kdv_toplam"] = kdv; k["genel_toplam"] = Yuvarla(ara + kdv);
     }
 
     /// <summary>The next number of the year: ONEK-yyyy-00001.</summary>
@@ -310,12 +311,14 @@ public sealed class Uygulama : IDisposable
     /// <summary>Whether record action <paramref name="no"/> is enabled (no condition → enabled).</summary>
     public bool IslemIzinli(string v, int no, Kayit k) => !Davranis.IslemKosullari.TryGetValue((v, no), out var f) || f(k, this);
 
-    /// <summary>A new line item with its defaults filled.</summary>
-    public Kayit YeniKalem(string kalemVarligi) => Varsayilanlar(kalemVarligi, new Kayit());
+    /// <summary>A new record or line item with its defaults filled.</summary>
+    public Kayit YeniKayit(string v) => Varsayilanlar(v, new Kayit());
 
-    /// <summary>Fills the empty fields that the sector gives a default (Varsayilan).</summary>
+    /// <summary>Fills the empty fields that the schema (":simdi" / ":bugun" resolved), then the sector, give a default.</summary>
     Kayit Varsayilanlar(string v, Kayit k)
     {
+        foreach (var a in Varlik(v).Kolonlar.Where(a => a.Varsayilan != null && Cevir.NullVeyaBos(k[a.Ad])))
+            k[a.Ad] = a.Varsayilan switch { ":simdi" => Tr.Simdi(), ":bugun" => Tr.Bugun(), var d => d };
         foreach (var (a, f) in Davranis.Varsayilanlar.GetValueOrDefault(v) ?? [])
             if (Cevir.NullVeyaBos(k[a])) k[a] = f(this);
         return k;
