@@ -6,15 +6,6 @@ namespace UstaRota.Tests;
 /// <summary>Job 13: the demo data and the program's own self-tests, each through the real registrations.</summary>
 public class OzTestTests
 {
-    public static TheoryData<string> Adlar() => [.. Ortam.Davranis.Testler.Select(t => t.Ad)];
-
-    [Theory]
-    [MemberData(nameof(Adlar))]
-    public void UrTestler_oz_testi_gecer(string ad)
-    {
-        Assert.Null(OzTest.Dene(Ortam.Davranis, Ortam.Sema, Ortam.Davranis.Testler.Single(t => t.Ad == ad).Calis));
-    }
-
     [Fact]
     public void Program_test_argumaniyla_oz_testleri_calistirir()
     {

@@ -19,7 +19,8 @@ public class SayfaIslemleriTests
     {
         using var o = new Ortam();
         var f28 = o.App.Listele("servis_kaydi", new Kosul { ["hata_kodu"] = "F28" }).Single();
-        var oneri = Ur.AtamaOner(o.App, f28, "2026-12-21");
+        // The demo plans no job after today, so tomorrow everyone is free.
+        var oneri = Ur.AtamaOner(o.App, f28, Ur.GunEkle(Tr.Bugun(), 1));
         // Murat: kombi 40 + Nilüfer 30 + free day 20 + last on this device 10.
         Assert.Equal(new[] { "Murat Yılmaz", "Hakan Demir", "Emre Kaya" }, oneri.Select(x => x.Teknisyen.Metin("ad_soyad")));
         Assert.Equal(new[] { 100, 90, 20 }, oneri.Select(x => x.Skor));
@@ -91,9 +92,11 @@ public class SayfaIslemleriTests
         Assert.Equal("tamamlandi", Bitir(atolye, new() { YapilanIslem = "Onarıldı", Iscilik = 400, UcretOnay = true }).Metin("durum"));
         Assert.Equal(0, o.App.Say("mesaj_kaydi", new Kosul { ["servis_kaydi_id"] = atolye, ["sablon"] = "tamamlandi" }));
 
+        // Tomorrow made a holiday: 5 working days from today always end after today + 5 calendar days.
+        o.App.AyarYaz("resmi_tatiller", Ur.GunEkle(Tr.Bugun(), 1));
         var parca = YerindeIs(o);
         var p = Bitir(parca, new() { Sonuc = "parca_gerekli", Tespit = "Pompa yanık" });
-        Assert.Equal(("parca_bekliyor", true, "Pompa yanık"), (p.Metin("durum"), p.Bos("yapilan_islem"), Ur.AcikSiparis(o.App, parca).Metin("parca_aciklama")));
+        Assert.Equal(("parca_bekliyor", true, "Pompa yanık", Ur.IsGunuEkle(o.App, Tr.Bugun(), 5)), (p.Metin("durum"), p.Bos("yapilan_islem"), Ur.AcikSiparis(o.App, parca).Metin("parca_aciklama"), Ur.AcikSiparis(o.App, parca).Metin("beklenen_tarih")));
         Assert.Equal(1, o.App.Say("mesaj_kaydi", new Kosul { ["servis_kaydi_id"] = parca, ["sablon"] = "parca_bekliyor" }));
 
         var alindi = Bitir(YerindeIs(o), new() { Sonuc = "atolyeye_alindi" });
@@ -147,7 +150,8 @@ public class SayfaIslemleriTests
         using var o = new Ortam();
         var yil = Saat.Simdi.Year;
         Assert.Equal(($"KOMBI-{yil}-SONBAHAR", $"KLIMA-{yil}-ILKBAHAR", $"BAKIM-{yil}"), (BakimKampanyaSayfasi.KampanyaKodu("kombi"), BakimKampanyaSayfasi.KampanyaKodu("klima"), BakimKampanyaSayfasi.KampanyaKodu("tumu")));
-        Assert.Contains(BakimKampanyaSayfasi.VarsayilanSezon(), new[] { "kombi", "klima", "tumu" });
+        // Kombi from August to January, klima from March to June, tumu in February and July.
+        Assert.Equal(new[] { "kombi", "tumu", "klima", "klima", "klima", "klima", "tumu", "kombi", "kombi", "kombi", "kombi", "kombi" }[Saat.Simdi.Month - 1], BakimKampanyaSayfasi.VarsayilanSezon());
         var kod = BakimKampanyaSayfasi.KampanyaKodu("kombi");
         var cihaz = o.Cihaz("21184400123");
         BakimKampanyaSayfasi.Gonderildi(o.App, cihaz, kod);

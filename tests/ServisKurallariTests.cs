@@ -69,6 +69,12 @@ public class ServisKurallariTests
         var demirdokum = o.App.Bul("marka", o.Id("SELECT `id` FROM `marka` WHERE `ad` = 'Demirdöküm'"))!;
         Assert.False(Ur.YetkiliMarka(demirdokum));
         Assert.Equal("kirmizi", o.App.ListeSatirlari("marka").Single(r => r.Kayit.Id == demirdokum.Id).Renk);
+        // Vaillant's payout: labour unit 650 + travel unit 150 once + the warranty part line 3400.
+        var vaillant = o.Id("SELECT `id` FROM `marka` WHERE `ad` = 'Vaillant'");
+        var pompa = o.Id("SELECT `id` FROM `parca` WHERE `stok_kodu` = 'KMB-PMP'");
+        var gi = o.App.Kaydet("servis_kaydi", new Kayit { ["cihaz_id"] = o.YeniCihaz("kombi", Ur.GunEkle(Tr.Bugun(), -100), vaillant), ["ariza_tanimi"] = "x" }, null,
+            [Ortam.Satir("iscilik", 1, 900, garanti: 1), Ortam.Satir("yol_ucreti", 1, 200, garanti: 1), Ortam.Satir("yol_ucreti", 1, 50, garanti: 1), Ortam.Satir("parca", 1, 3400, pompa, garanti: 1)], Sessiz);
+        Assert.Equal(("garanti_ici", 4200m), (o.Servis(gi).Metin("garanti_kapsami"), o.Servis(gi).Ondalik("hakedis_tutari")));
     }
 
     [Fact]
@@ -107,10 +113,12 @@ public class ServisKurallariTests
         var id = o.App.Kaydet("servis_kaydi", new Kayit
         {
             ["cihaz_id"] = cihaz, ["ariza_tanimi"] = "Bakım", ["servis_tipi"] = "periyodik_bakim", ["garanti_kapsami"] = "garanti_disi",
-            ["durum"] = "atolyede", ["cihaz_teslim_alma_tarihi"] = "2026-10-23",
-        }, null, null, Sessiz);
+            ["durum"] = "atolyede", ["cihaz_teslim_alma_tarihi"] = "2026-10-23", ["teknisyen_id"] = o.Teknisyen("Murat Yılmaz"), ["ucret_onayi"] = "onaylandi",
+        }, null, [Ortam.Satir("parca", 1, 420, o.Id("SELECT `id` FROM `parca` WHERE `stok_kodu` = 'KMB-ELK'"))], Sessiz);
         var s = o.Servis(id);
         Assert.Equal(("atolye", "2026-10-23"), (s.Metin("servis_yeri"), s.Metin("azami_baslangic")));
+        // A workshop job's part comes from the central depot, not the technician's van.
+        Assert.Equal(Ur.MerkezDepo(o.App), o.App.Listele("stok_hareket", new Kosul { ["servis_kaydi_id"] = id }).Single().Tam("kaynak_depo_id"));
         Assert.Equal(Ur.IsGunuEkle(o.App, "2026-10-23", 15), s.Metin("azami_bitis"));
         o.App.Kaydet("servis_kaydi", new Kayit { ["durum"] = "teslim_edildi", ["yapilan_islem"] = "Bakım yapıldı" }, id, null, Sessiz);
         var c = o.App.Bul("cihaz", cihaz)!;
@@ -156,6 +164,8 @@ public class ServisKurallariTests
         Assert.Throws<Hata>(() => o.App.Kaydet("tahsilat", new Kayit { ["servis_kaydi_id"] = id, ["tutar"] = 100, ["odeme_sekli"] = "nakit", ["kasa_durumu"] = "kasaya_teslim" }, null, null, Sessiz));
         var t = o.App.Kaydet("tahsilat", new Kayit { ["servis_kaydi_id"] = id, ["tutar"] = 100, ["odeme_sekli"] = "nakit", ["tahsil_eden_id"] = o.Teknisyen("Emre Kaya") }, null, null, Sessiz);
         Assert.Equal((murat, "teknisyende"), (o.App.Bul("tahsilat", t)!.Tam("tahsil_eden_id"), o.App.Bul("tahsilat", t)!.Metin("kasa_durumu")));
+        // The demo's payments are Hakan's: Murat's list holds only his own.
+        Assert.Equal(new[] { t }, o.App.ListeSatirlari("tahsilat").Select(r => r.Kayit.Id));
         Assert.Equal(100m, o.App.ListeSatirlari("teknisyen", new Kosul { ["id"] = murat }).Single().Kayit.Ondalik("kasadaki_nakit"));
     }
 
@@ -167,7 +177,8 @@ public class ServisKurallariTests
         Assert.Equal("kirmizi", musteriler.Single(r => !r.Kayit.Bos("kara_liste")).Renk);
         Assert.Contains(musteriler, r => r.Renk == "sari" && r.Kayit.Ondalik("bakiye") > 0);
         var bekleyen = o.App.ListeSatirlari("servis_kaydi", new Kosul { ["durum"] = "parca_bekliyor" }).Single();
-        Assert.NotNull(bekleyen.Kayit["kalan_is_gunu"]);
+        // Reported 12 days ago under warranty: 20 working days from the report, less those gone by.
+        Assert.Equal(20 - Ur.IsGunuFarki(o.App, Ur.GunEkle(Tr.Bugun(), -12), Tr.Bugun()), bekleyen.Kayit.TamVeyaNull("kalan_is_gunu"));
         var yeni = o.App.Listele("servis_kaydi", new Kosul { ["durum"] = "yeni" }).First();
         var teslim = o.App.Listele("servis_kaydi", new Kosul { ["durum"] = "teslim_edildi" }).First();
         // Action 0 (field screen) needs an open, assigned job; action 1 (planning) only yeni/planlandi.

@@ -47,9 +47,16 @@ public class SiparisTahsilatMesajTests
         // Cash with no collector counts as handed in at once.
         Assert.Equal(("nakit", "kasaya_teslim"), (t2.Metin("odeme_sekli"), t2.Metin("kasa_durumu")));
         Assert.False(t2.Bos("tarih"));
+        // A cancelled job of the same customer leaves the balance alone.
+        o.App.Kaydet("servis_kaydi", new Kayit { ["cihaz_id"] = s["cihaz_id"], ["ariza_tanimi"] = "x", ["garanti_kapsami"] = "garanti_disi", ["durum"] = "iptal", ["iptal_nedeni"] = "musteri_vazgecti" }, null,
+            [Ortam.Satir("iscilik", 1, 1000)], Sessiz);
         Assert.Equal((kalan - 150, bakiye - 150), (o.Servis(s.Id).Ondalik("kalan_tutar"), Ur.MusteriBakiye(o.App, s.Tam("musteri_id"))));
         o.App.Sil("tahsilat", nakit);
         Assert.Equal(kalan - 100, o.Servis(s.Id).Ondalik("kalan_tutar"));
+        // An edit may raise a payment up to the balance plus its own old amount, no further.
+        Assert.Throws<Hata>(() => o.App.Kaydet("tahsilat", new Kayit { ["tutar"] = kalan + 1 }, kart, null, Sessiz));
+        o.App.Kaydet("tahsilat", new Kayit { ["tutar"] = kalan }, kart, null, Sessiz);
+        Assert.Equal(0m, o.Servis(s.Id).Ondalik("kalan_tutar"));
     }
 
     [Fact]
