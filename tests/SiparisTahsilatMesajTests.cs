@@ -18,7 +18,8 @@ public class SiparisTahsilatMesajTests
         // 7 working days from Friday 23 October skip the weekends and 29 October.
         Assert.Equal(("2026-11-04", "Çamaşır makinesi kapak kilidi", "talep"), (s.Metin("beklenen_tarih"), s.Metin("parca_aciklama"), s.Metin("durum")));
         Assert.Matches(@"^PS-\d{4}-\d{5}$", s.Metin("siparis_no"));
-        Assert.True(Ur.BilgiGecikti(o.App, s));
+        // Late from 5 working days after the order: Monday 2 November.
+        Assert.Equal(string.CompareOrdinal(Tr.Bugun(), "2026-11-02") >= 0, Ur.BilgiGecikti(o.App, s));
         var merkez = Ur.MerkezDepo(o.App)!.Value;
         var once = Ur.DepoStok(o.App, parca, merkez);
         o.App.Kaydet("parca_siparis", new Kayit { ["durum"] = "geldi" }, id, null, Sessiz);
@@ -69,10 +70,10 @@ public class SiparisTahsilatMesajTests
         Assert.Contains("tanımlı değil", Assert.Throws<Hata>(() => o.App.Kaydet("gaz_kaydi", new Kayit { ["islem"] = "ilave_dolum", ["cihaz_id"] = otel, ["teknisyen_id"] = belgesiz, ["miktar_kg"] = 1 }, null, null, Sessiz)).Message);
         // From the service record: device and technician; the gas type comes from the device.
         var servis = o.Id("SELECT `id` FROM `servis_kaydi` WHERE `cihaz_id` = ? AND `durum` = 'yolda'", otel);
-        var g = o.App.Bul("gaz_kaydi", o.App.Kaydet("gaz_kaydi", new Kayit { ["islem"] = "sizinti_kontrolu", ["servis_kaydi_id"] = servis, ["miktar_kg"] = 0.5m, ["tarih"] = "2026-12-01" }, null, null, Sessiz))!;
+        var g = o.App.Bul("gaz_kaydi", o.App.Kaydet("gaz_kaydi", new Kayit { ["islem"] = "sizinti_kontrolu", ["servis_kaydi_id"] = servis, ["miktar_kg"] = 0.5m, ["tarih"] = Tr.Bugun() }, null, null, Sessiz))!;
         Assert.Equal((otel, o.Teknisyen("Emre Kaya"), "R410A", 2088L, 1.044m), (g.Tam("cihaz_id"), g.Tam("teknisyen_id"), g.Metin("gaz_tipi"), g.Tam("gwp"), g.Ondalik("co2e_ton")));
         // 3.5 kg R410A is 7.308 t CO2e: a leak check every 12 months. Under 5 t there is no period.
-        Assert.Equal("2027-12-01", o.App.Bul("cihaz", otel)!.Metin("sonraki_sizinti_kontrol"));
+        Assert.Equal(Ur.AyEkle(Tr.Bugun(), 12), o.App.Bul("cihaz", otel)!.Metin("sonraki_sizinti_kontrol"));
         Assert.Equal(new int?[] { 3, 6, 12, null }, new[] { Ur.SizintiPeriyot(500), Ur.SizintiPeriyot(50), Ur.SizintiPeriyot(5), Ur.SizintiPeriyot(4.99m) });
     }
 
