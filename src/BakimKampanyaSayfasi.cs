@@ -25,9 +25,10 @@ public static class BakimKampanyaSayfasi
         ("tumu", "Bakımı gelen tüm cihazlar"),
     };
 
+    // The kombi autumn season runs from August into January, so January keeps the previous year's code.
     public static string KampanyaKodu(string sezon) =>
         (sezon == "tumu" ? "BAKIM" : sezon.Replace("ı", "I").Replace("i", "I").ToUpperInvariant())
-        + "-" + Saat.Simdi.Year.ToString(Inv)
+        + "-" + (Saat.Simdi.Year - (sezon == "kombi" && Saat.Simdi.Month == 1 ? 1 : 0)).ToString(Inv)
         + (sezon == "kombi" ? "-SONBAHAR" : sezon == "klima" ? "-ILKBAHAR" : string.Empty);
 
     public static string VarsayilanSezon()

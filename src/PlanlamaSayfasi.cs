@@ -74,7 +74,7 @@ public static class PlanlamaSayfasi
         var kapasite = tekns.Sum(t => Math.Max(1L, t.Tam("gunluk_kapasite")));
         f.Children.Add(Ui.DengeliIzgara(new UIElement[] {
             Ui.Istatistik("Atanmamış iş", atanmamis.Count.ToString(Inv), "telefon", atanmamis.Count > 0 ? "kirmizi" : "gri",
-                alt: atanmamis.Count(s => s.Metin("oncelik") != "normal") + " acil"),
+                alt: atanmamis.Count(s => s.Metin("oncelik") is "acil" or "cok_acil") + " acil"),
             Ui.Istatistik("Planlanan iş", planlanan.ToString(Inv), "takvim", "mavi", CY.Veri.Tr.TarihBicim(tarih)),
             Ui.Istatistik("Kapasite doluluğu", kapasite > 0 ? CY.Veri.Tr.SayiKisa((decimal)planlanan / kapasite * 100m) + " %" : "—", "grafik", "mor",
                 planlanan + " / " + kapasite + " iş"),

@@ -476,7 +476,8 @@ public static class Ur
             "ucret_onayi" => $"Sayın {kim}, {etiket} için tespit edilen arızanın tahmini onarım bedeli {Tr.ParaBicim((object?)s["tahmini_tutar"] ?? s["genel_toplam"] ?? 0, "₺")} (KDV dahil). Onaylıyorsanız lütfen bu mesajı \"ONAY\" yazarak yanıtlayın.",
             "parca_bekliyor" => $"Sayın {kim}, {no} numaralı kaydınızdaki {etiket} için gerekli parça sipariş edilmiştir. Tahmini geliş: {(s.Id != 0 && AcikSiparis(app, s.Id) is { } p && !p.Bos("beklenen_tarih") ? Tr.TarihBicim(p["beklenen_tarih"]) : "en kısa sürede")}. Parça gelince randevu için sizi arayacağız.",
             "parca_geldi" => $"Sayın {kim}, {no} numaralı kaydınız için beklenen parça gelmiştir. Montaj randevusu için sizi arayacağız.",
-            "tamamlandi" => $"Sayın {kim}, {no} numaralı servis işleminiz tamamlanmıştır. Tutar: {Tr.ParaBicim((object?)s["genel_toplam"] ?? 0, "₺")}. Fiş doğrulama kodu: {DogrulamaKodu(app, s)}.",
+            // The code hashes the delivery day, so it is given only once the job is delivered.
+            "tamamlandi" => $"Sayın {kim}, {no} numaralı servis işleminiz tamamlanmıştır. Tutar: {Tr.ParaBicim((object?)s["genel_toplam"] ?? 0, "₺")}.{(s.Bos("teslim_tarihi") ? string.Empty : $" Fiş doğrulama kodu: {DogrulamaKodu(app, s)}.")}",
             "bakim_hatirlatma" => $"Sayın {kim}, {etiket} cihazınızın periyodik bakım zamanı {(cihaz != null && !cihaz.Bos("sonraki_bakim") ? Tr.TarihBicim(cihaz["sonraki_bakim"]) : "geldi")}. Sezon öncesi bakım randevusu için bu mesajı yanıtlayabilirsiniz. Ticari ileti almak istemiyorsanız RET yazın.",
             "odeme_hatirlatma" => $"Sayın {kim}, {no} numaralı servis kaydınızdan {Tr.ParaBicim((object?)s["kalan_tutar"] ?? 0, "₺")} tutarında ödeme beklenmektedir.",
             _ => serbestMetin ?? string.Empty,

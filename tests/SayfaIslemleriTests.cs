@@ -149,7 +149,8 @@ public class SayfaIslemleriTests
     {
         using var o = new Ortam();
         var yil = Saat.Simdi.Year;
-        Assert.Equal(($"KOMBI-{yil}-SONBAHAR", $"KLIMA-{yil}-ILKBAHAR", $"BAKIM-{yil}"), (BakimKampanyaSayfasi.KampanyaKodu("kombi"), BakimKampanyaSayfasi.KampanyaKodu("klima"), BakimKampanyaSayfasi.KampanyaKodu("tumu")));
+        // January still belongs to the previous year's kombi autumn season.
+        Assert.Equal(($"KOMBI-{(Saat.Simdi.Month == 1 ? yil - 1 : yil)}-SONBAHAR", $"KLIMA-{yil}-ILKBAHAR", $"BAKIM-{yil}"), (BakimKampanyaSayfasi.KampanyaKodu("kombi"), BakimKampanyaSayfasi.KampanyaKodu("klima"), BakimKampanyaSayfasi.KampanyaKodu("tumu")));
         // Kombi from August to January, klima from March to June, tumu in February and July.
         Assert.Equal(new[] { "kombi", "tumu", "klima", "klima", "klima", "klima", "tumu", "kombi", "kombi", "kombi", "kombi", "kombi" }[Saat.Simdi.Month - 1], BakimKampanyaSayfasi.VarsayilanSezon());
         var kod = BakimKampanyaSayfasi.KampanyaKodu("kombi");

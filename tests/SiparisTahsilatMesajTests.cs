@@ -112,6 +112,14 @@ public class SiparisTahsilatMesajTests
             Assert.Matches("^[0-9A-F]{5}-[0-9A-F]{5}$", kod);
             var acik = app.Listele("servis_kaydi", new Kosul { ["durum"] = "yeni" }).First();
             Assert.Null(Ur.FisDogrula(app, acik.Metin("servis_no"), Ur.DogrulamaKodu(app, acik)));
+            // A workshop job that is done but not handed over has no delivery day yet, so its
+            // completion message gives no code that would stop verifying after delivery.
+            var atolye = app.Listele("servis_kaydi", new Kosul { ["durum"] = "atolyede" }).First();
+            app.Kaydet("servis_kaydi", new Kayit { ["durum"] = "tamamlandi", ["yapilan_islem"] = "Pompa değiştirildi.", ["ucret_onayi"] = "onaylandi" }, atolye.Id, null, KaydetSecenek.SessizSecenek);
+            Assert.DoesNotContain("doğrulama kodu", Ur.MesajMetni(app, "tamamlandi", app.Bul("servis_kaydi", atolye.Id)!));
+            app.Kaydet("servis_kaydi", new Kayit { ["durum"] = "teslim_edildi" }, atolye.Id, null, KaydetSecenek.SessizSecenek);
+            var teslim = app.Bul("servis_kaydi", atolye.Id)!;
+            Assert.Contains(Ur.DogrulamaKodu(app, teslim), Ur.MesajMetni(app, "tamamlandi", teslim));
         }
         // The secret made at the first start is read back, so printed codes keep verifying.
         using (var app = Uygulama.Ac(dosya, Ortam.Davranis, Ortam.Sema))
