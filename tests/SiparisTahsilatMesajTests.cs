@@ -115,9 +115,9 @@ public class SiparisTahsilatMesajTests
             // A workshop job that is done but not handed over has no delivery day yet, so its
             // completion message gives no code that would stop verifying after delivery.
             var atolye = app.Listele("servis_kaydi", new Kosul { ["durum"] = "atolyede" }).First();
-            app.Kaydet("servis_kaydi", new Kayit { ["durum"] = "tamamlandi", ["yapilan_islem"] = "Pompa değiştirildi.", ["ucret_onayi"] = "onaylandi" }, atolye.Id, null, KaydetSecenek.SessizSecenek);
+            app.Kaydet("servis_kaydi", new Kayit { ["durum"] = "tamamlandi", ["yapilan_islem"] = "Pompa değiştirildi.", ["ucret_onayi"] = "onaylandi" }, atolye.Id, null, Sessiz);
             Assert.DoesNotContain("doğrulama kodu", Ur.MesajMetni(app, "tamamlandi", app.Bul("servis_kaydi", atolye.Id)!));
-            app.Kaydet("servis_kaydi", new Kayit { ["durum"] = "teslim_edildi" }, atolye.Id, null, KaydetSecenek.SessizSecenek);
+            app.Kaydet("servis_kaydi", new Kayit { ["durum"] = "teslim_edildi" }, atolye.Id, null, Sessiz);
             var teslim = app.Bul("servis_kaydi", atolye.Id)!;
             Assert.Contains(Ur.DogrulamaKodu(app, teslim), Ur.MesajMetni(app, "tamamlandi", teslim));
         }
