@@ -13,7 +13,7 @@ namespace UstaRota;
 
 /// <summary>
 /// Bakım kampanyası: sezona göre periyodik bakım (kombi sonbaharı, klima ilkbaharı), hedef liste,
-/// İYS onaylı WhatsApp gönderimi, mesaj yanıtları ve 60 gün izleyen randevuya dönüşüm (09).
+/// İYS onaylı WhatsApp gönderimi, mesaj yanıtları ve 60 gün izleyen randevuya dönüşüm.
 /// </summary>
 public static class BakimKampanyaSayfasi
 {
@@ -77,7 +77,7 @@ public static class BakimKampanyaSayfasi
             {
                 ["cihaz_id"] = cihaz.Id, ["servis_tipi"] = "periyodik_bakim", ["kaynak"] = "bakim_kampanyasi",
                 ["garanti_kapsami"] = "garanti_disi", ["ariza_tanimi"] = "Periyodik bakım (kampanya " + kod + ")",
-                // Periyodik bakım garanti dışı ticari iş (09-10-11): KDV dahil tahmini tutar
+                // Periyodik bakım garanti dışı ticari iş: KDV dahil tahmini tutar
                 // alttaki iscilik satırıyla (birim_fiyat + kdv_orani) tutarlı.
                 ["tahmini_tutar"] = Ur.Yuvarla(ucret * (1m + kdv / 100m), 2),
             }, null, new[]
@@ -190,7 +190,7 @@ public static class BakimKampanyaSayfasi
                 }
                 else if (!iysOnay)
                 {
-                    // İYS kaydı yok: ticari itici mesaj GÖNDERİLMEZ (09) — yalnız müşterinin aramasıyla randevu.
+                    // İYS kaydı yok: ticari itici mesaj GÖNDERİLMEZ — yalnız müşterinin aramasıyla randevu.
                     string tel = musteri.Metin("telefon");
                     eylem.Children.Add(Ui.Buton("Ara", "hayalet", "telefon", () => CY.Arayuz.Ileti.Baglanti("tel:" + tel), "İYS onayı yok: kampanya mesajı gönderilemez, müşteri ararsa randevu açın"));
                 }

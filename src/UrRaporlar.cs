@@ -8,7 +8,7 @@ using CY.Veri;
 namespace UstaRota;
 
 /// <summary>
-/// Raporlar (Uygulama.md §7, çekirdeğin yerleşik SatisRaporu'nun altında):
+/// Raporlar (çekirdeğin yerleşik SatisRaporu'nun altında):
 /// teknisyen performansı ve prim hesabı; geri dönüş oranı teknisyen ve marka bazında;
 /// azami tamir süresi uyumu; marka hakediş; kasa ve teknisyende nakit; ödenmeyen ve gecikmiş iş.
 /// Tarih filtreleri dönem seçiciyle girilir, seçim sayfa parametrelerine yazılıp sayfa yenilenir.
@@ -30,7 +30,7 @@ public static class UrRaporlar
         return string.CompareOrdinal(bit, bas) < 0 ? (bit, bas) : (bas, bit);
     }
 
-    /// <summary>Dönem seçici kart başlığında kalır (Uygulama.md §7.1).</summary>
+    /// <summary>Dönem seçici kart başlığında kalır.</summary>
     public static UIElement DonemFormu(SayfaBaglami b, string bas, string bit)
     {
         // bas and bit come from Donem, which always yields "yyyy-MM-dd" text, so ParseExact with
@@ -64,7 +64,7 @@ public static class UrRaporlar
     }
 
     // ------------------------------------------------------------------
-    // 7.2 Teknisyen performansı
+    // Teknisyen performansı
     // ------------------------------------------------------------------
 
     /// <summary>Teslim edilen işlerden: parça/işçilik toplamı ve prim hesabı; geri dönüş teknisyen bazında.
@@ -148,7 +148,7 @@ public static class UrRaporlar
     }
 
     // ------------------------------------------------------------------
-    // 7.3 Azami süre uyumu (Uygulama.md §3.6)
+    // Azami süre uyumu
     // ------------------------------------------------------------------
 
     /// <summary>Marka kuralındaki iş-günü azami süreyle dönemdeki teslimler ve halen açık olup süresi aşmış işler.</summary>
@@ -206,7 +206,7 @@ public static class UrRaporlar
     private sealed class MarkaOzet { public int Is, Sure, Asan; }
 
     // ------------------------------------------------------------------
-    // 7.4 Marka hakediş — üretici kredi raporu (Uygulama.md §3.5, §7, §11.5)
+    // Marka hakediş — üretici kredi raporu
     // ------------------------------------------------------------------
 
     /// <summary>Garanti kapsamındaki işlerden marka ve ay bazında hakediş; portala girilmeyen işler ayrı liste.</summary>
@@ -255,7 +255,7 @@ public static class UrRaporlar
     }
 
     // ------------------------------------------------------------------
-    // 7.5 Kasa ve teknisyende nakit (Uygulama.md §3.8, §7)
+    // Kasa ve teknisyende nakit
     // ------------------------------------------------------------------
 
     /// <summary>Teknisyende bekleyen nakit (geç teslim işaretiyle) ve açık alacak 0–30/31–60/60+ gün yaşlandırması.</summary>

@@ -43,14 +43,14 @@ public sealed class UstaRotaSektoru : ArayuzSektoru
         {
             // The consent date is filled only when consent is given and no date exists yet, so
             // resaving keeps the first recorded date.
-            if (!m.Bos("iys_onay") && m.Bos("iys_onay_tarihi")) m["iys_onay_tarihi"] = Tr.Bugun();   // F030
+            if (!m.Bos("iys_onay") && m.Bos("iys_onay_tarihi")) m["iys_onay_tarihi"] = Tr.Bugun();
             return m;
         });
         d.DetayEk("musteri", (k, app) => UrArayuz.MusteriOzeti(k, app));
         // Blacklisted customers are always red; otherwise a balance above 0.009 marks yellow, so
         // sub-kuruş rounding leftovers do not count as debt.
         d.SatirRengi("musteri", (k, _) => k.Bos("kara_liste") ? (k.Ondalik("bakiye") > 0.009m ? "sari" : null) : "kirmizi");
-        // ========================================================== ürün / cihaz (F017)
+        // ========================================================== ürün / cihaz
         d.Sanal("cihaz", "garanti_durumu", (k, _) => Ur.GarantiDurumu(k));
         d.KaydetOnce("cihaz", (c, eski, app, _) => Ur.CihazOnce(c, eski, app));
         d.DetayEk("cihaz", (k, app) => UrArayuz.CihazOzeti(k, app));
@@ -58,7 +58,7 @@ public sealed class UstaRotaSektoru : ArayuzSektoru
         // both sides use the same fixed-width date text that Tr.Bugun returns.
         d.SatirRengi("cihaz", (k, _) => k.Metin("durum") != "aktif" ? "gri"
             : k.Bos("sonraki_bakim") || string.CompareOrdinal(k.Metin("sonraki_bakim"), Tr.Bugun()) >= 0 ? null : "sari");
-        // ========================================================== servis kaydı (F018)
+        // ========================================================== servis kaydı
         d.Sanal("servis_kaydi", "kalan_is_gunu", (k, app) => Ur.KalanIsGunu(app, k));
         d.KaydetOnce("servis_kaydi", (k, eski, app, kalemler) => Ur.ServisOnce(k, eski, app, kalemler));
         d.KaydetSonra("servis_kaydi", (k, eski, app, kalemler) => Ur.ServisSonra(k, eski, app, kalemler));
@@ -89,7 +89,7 @@ public sealed class UstaRotaSektoru : ArayuzSektoru
         d.DetayEk("teknisyen", (k, app) => UrArayuz.TeknisyenOzeti(k, app));
         d.SatirRengi("teknisyen", (k, _) => k.Bos("aktif") ? "gri"
             : k.Bos("fgaz_belge_bitis") || string.CompareOrdinal(k.Metin("fgaz_belge_bitis"), Tr.Bugun()) >= 0 ? null : "kirmizi");
-        // ========================================================== stok / depo (F019)
+        // ========================================================== stok / depo
         d.DetayEk("parca", (k, app) => UrArayuz.ParcaOzeti(k, app));
         // Low stock is checked before the inactive flag, so an inactive part at or under its
         // minimum still shows red; a zero minimum turns the check off.
@@ -124,7 +124,7 @@ public sealed class UstaRotaSektoru : ArayuzSektoru
         // ========================================================== mesaj + pano + raporlar
         d.Sanal("mesaj_kaydi", "wa_link", (k, app) =>
             k.Metin("kanal") != "whatsapp" || k.Bos("musteri_id") ? null : Ur.Wa(app.Bul("musteri", k.Tam("musteri_id"))?.MetinVeyaNull("telefon"), k.Metin("mesaj_metni")));
-        d.KaydetOnce("mesaj_kaydi", (m, eski, app, _) => Ur.MesajOnce(m, eski, app));   // F030
+        d.KaydetOnce("mesaj_kaydi", (m, eski, app, _) => Ur.MesajOnce(m, eski, app));
         d.SatirRengi("mesaj_kaydi", (k, _) => k.Metin("durum") == "hazirlandi" ? "sari" : null);
         d.PanoOzel(6, UrArayuz.PanoAzami);
         d.Rapor("teknisyen-performans", UrRaporlar.Teknisyen);
