@@ -72,13 +72,13 @@ namespace UstaRota
                     foreach (var alan in new[] { "telefon", "telefon2" })
                         foreach (var m in app.Listele("musteri", new Kosul { [alan + " ara"] = n }, order: "ad_soyad ASC", limit: 20)) ekle(m);
                 foreach (var m in app.Listele("musteri", new Kosul { ["ad_soyad ara"] = q }, order: "ad_soyad ASC", limit: 20)) ekle(m);
-                // Despite the name, this set collects device ids, not customer ids; MusteriKarti
-                // checks it against each device id to bold the devices that matched the query.
-                var cihazMusteri = new HashSet<long>();
+                // MusteriKarti checks each device id against this set to bold the devices that
+                // matched the query.
+                var eslesenCihazlar = new HashSet<long>();
                 foreach (var alan in new[] { "seri_no", "qr_etiket_no", "cihaz_no" })
                     foreach (var c in app.Listele("cihaz", new Kosul { [alan + " ara"] = q }, order: "id DESC", limit: 20))
                     {
-                        cihazMusteri.Add(c.Id);
+                        eslesenCihazlar.Add(c.Id);
                         // Skipping owners already collected avoids a second lookup for customers
                         // found by phone or name.
                         if (!bulunanIdler.Contains(c.Tam("musteri_id")) && app.Bul("musteri", c.Tam("musteri_id")) is Kayit cMu) ekle(cMu);
@@ -86,7 +86,7 @@ namespace UstaRota
                 // Each source is capped at 20 rows, but only the first 10 distinct customers get a
                 // card; the rest are silently dropped.
                 foreach (var m in bulunan.Take(10))
-                    sayfa.Children.Add(MusteriKarti(app, m, q, cihazMusteri, git));
+                    sayfa.Children.Add(MusteriKarti(app, m, q, eslesenCihazlar, git));
                 if (bulunan.Count == 0)
                     sayfa.Children.Add(Kart(Bos("\"" + q + "\" ile eşleşen müşteri ya da cihaz bulunamadı. Aşağıdan yeni müşteri ve cihaz ekleyin.", "ara")));
             }
@@ -214,25 +214,25 @@ namespace UstaRota
             // choice and whether the referral consent box appears.
             var oneri = Ur.GarantiOner(app, c, marka, null);
 
-            var belgiK = Dikey(10);
+            var cihazBilgisi = Dikey(10);
             var mid = mu?.Id ?? 0;
-            belgiK.Children.Add(TanimListesi(
+            cihazBilgisi.Children.Add(TanimListesi(
                 ("Müşteri", Yatay(6, Ui.Baglanti(mu?.Metin("ad_soyad") ?? string.Empty, () => Gezgin.Ac("musteri", mid)), Ui.Yazi("· " + Tr.TelefonBicim(mu?.Metin("telefon")), false, 13, false, false))),
                 ("Adres", Ur.Adres(app, new Kayit { ["cihaz_id"] = cihazId, ["musteri_id"] = c["musteri_id"] })),
                 ("Cihaz", Yatay(6, Ui.Baglanti(c.Metin("cihaz_no") + " · " + Ur.CihazEtiket(app, c), () => Gezgin.Ac("cihaz", cihazId)), Ui.Yazi(!c.Bos("seri_no") ? "· SN " + c.Metin("seri_no") : string.Empty, false, 13, false, false))),
                 ("Garanti", Yatay(6, Ui.SecimRozeti(app, "cihaz", "garanti_durumu", Ur.GarantiDurumu(c)),
                     Ui.Yazi(!c.Bos("garanti_bitis") ? "bitiş " + Tr.TarihBicim(c["garanti_bitis"]) : string.Empty, false, 13, false, false)))));
-            belgiK.Children.Add(Ui.Uyari(oneri.Mesaj, oneri.Renk));
-            if (mu != null && !mu.Bos("kara_liste")) belgiK.Children.Add(Ui.Uyari("Müşteri kara listede. Kayıt açmadan önce yöneticiye danışın.", "hata"));
+            cihazBilgisi.Children.Add(Ui.Uyari(oneri.Mesaj, oneri.Renk));
+            if (mu != null && !mu.Bos("kara_liste")) cihazBilgisi.Children.Add(Ui.Uyari("Müşteri kara listede. Kayıt açmadan önce yöneticiye danışın.", "hata"));
 
             // Aynı cihazda açık iş varsa mükerrer kayıt uyarısı.
             var acikServis = app.Listele("servis_kaydi", new Kosul { ["cihaz_id"] = cihazId, ["durum"] = Ur.Acik }, order: "kayit_tarihi DESC", limit: 5);
             if (acikServis.Count > 0)
-                belgiK.Children.Add(Ui.Uyari("Bu cihazda açık iş var: " + string.Join(", ", acikServis.Select(s => s.Metin("servis_no") + " (" + Ur.Sec(Ur.ServisDurum, s.Metin("durum"), s.Metin("durum")) + ")")) + ". Mükerrer kayıt açmayın; gerekiyorsa mevcut kaydı güncelleyin.", "uyari"));
+                cihazBilgisi.Children.Add(Ui.Uyari("Bu cihazda açık iş var: " + string.Join(", ", acikServis.Select(s => s.Metin("servis_no") + " (" + Ur.Sec(Ur.ServisDurum, s.Metin("durum"), s.Metin("durum")) + ")")) + ". Mükerrer kayıt açmayın; gerekiyorsa mevcut kaydı güncelleyin.", "uyari"));
 
             // Geri dönüş: yeni kayıt önceki işe bağlanır.
             if (Ur.GeriDonusBul(app, cihazId, Tr.Bugun(), 0) is Kayit onceki)
-                belgiK.Children.Add(Ui.Uyari("Geri dönüş: bu cihaza " + Tr.TarihBicim(onceki["teslim_tarihi"]) + " tarihinde " + onceki.Metin("servis_no") + " ile servis verildi. Yeni kayıt önceki işe bağlanacak." + (Ur.IscilikGarantisinde(app, onceki, Tr.Bugun()) ? " İşçilik garantisi içinde: işçilik ücretsiz önerilir." : string.Empty), "uyari"));
+                cihazBilgisi.Children.Add(Ui.Uyari("Geri dönüş: bu cihaza " + Tr.TarihBicim(onceki["teslim_tarihi"]) + " tarihinde " + onceki.Metin("servis_no") + " ile servis verildi. Yeni kayıt önceki işe bağlanacak." + (Ur.IscilikGarantisinde(app, onceki, Tr.Bugun()) ? " İşçilik garantisi içinde: işçilik ücretsiz önerilir." : string.Empty), "uyari"));
 
             // Değişim/iade riski — garanti içindeki cihazda arıza sayısı eşiğe yaklaştıysa uyarı.
             long degEsik = app.SektorAyarTam("degisim_esigi", 4);
@@ -240,14 +240,14 @@ namespace UstaRota
             // The warning fires one fault before the threshold: with the default 4 it appears from
             // the third recorded fault. A threshold of 0 or less disables it.
             if (Ur.ResmiGarantide(c, null) && degEsik > 0 && arizaSay >= degEsik - 1)
-                belgiK.Children.Add(Ui.Uyari("Garanti içindeki bu cihazda son 12 ayda " + arizaSay + " arıza kaydı var; yeni arızayla değişim / iade hakkı doğabilir.", "hata"));
+                cihazBilgisi.Children.Add(Ui.Uyari("Garanti içindeki bu cihazda son 12 ayda " + arizaSay + " arıza kaydı var; yeni arızayla değişim / iade hakkı doğabilir.", "hata"));
 
             var son = app.Listele("servis_kaydi", new Kosul { ["cihaz_id"] = cihazId }, order: "kayit_tarihi DESC", limit: 3);
             if (son.Count > 0)
             {
-                belgiK.Children.Add(Ui.UstBaslik("Son servisler"));
+                cihazBilgisi.Children.Add(Ui.UstBaslik("Son servisler"));
                 var sonHucre = son.Select(s => new object[] { Kalin(s.Metin("servis_no")), Tr.TarihBicim(s["kayit_tarihi"]), app.Goster("servis_kaydi", "servis_tipi", s["servis_tipi"]), UrArayuz.DurumRozet(s.Metin("durum")), Tr.Kisalt(!s.Bos("yapilan_islem") ? s.Metin("yapilan_islem") : s.Metin("ariza_tanimi"), 70) }).ToList();
-                belgiK.Children.Add(Ui.Tablo(new TabloSutunu[]
+                cihazBilgisi.Children.Add(Ui.Tablo(new TabloSutunu[]
                 {
                     new TabloSutunu("Servis"), new TabloSutunu("Tarih"), new TabloSutunu("Tip"), new TabloSutunu("Durum"), "Not"
                 }, sonHucre, null, i => Gezgin.Ac("servis_kaydi", son[i].Id), "Kayıt bulunamadı."));
@@ -256,7 +256,7 @@ namespace UstaRota
             // "Başka cihaz" returns to the previous search, or to the customer's phone when the
             // page was opened without one.
             var baskaTel = q.Length > 0 ? q : mu?.Metin("telefon") ?? string.Empty;
-            govde.Children.Add(Kart(belgiK, "Seçili cihaz",
+            govde.Children.Add(Kart(cihazBilgisi, "Seçili cihaz",
                 Buton("Başka cihaz", "hayalet", "geri", () => git(new { q = baskaTel }))));
 
             var servisTipi = Ui.Secim("Servis tipi", Ogeler(Ur.Secenekler(app, "servis_kaydi", "servis_tipi")), "ariza");
@@ -297,8 +297,8 @@ namespace UstaRota
                 v["servis_yeri"] = yer.SeciliDeger is { Length: > 0 } y ? y : "yerinde";
                 // A gas-smell fault always forces the highest priority, overriding whatever the
                 // user selected.
-                var acik = v.Metin("ariza_kodu") == "gaz_kokusu";
-                if (acik) v["oncelik"] = "cok_acil";
+                var gazKokusu = v.Metin("ariza_kodu") == "gaz_kokusu";
+                if (gazKokusu) v["oncelik"] = "cok_acil";
 
                 long id = 0;
                 // Saving the record and logging the prepared confirmation message run in one
@@ -315,7 +315,7 @@ namespace UstaRota
                 var s = app.Bul("servis_kaydi", id);
                 KayitIslemleri.Duyur("servis_kaydi", id);
                 app.Bildir("basari", s.Metin("servis_no") + " numaralı servis kaydı açıldı. Müşteriye \"kaydınız alındı\" mesajını gönderip teknisyen atayın.");
-                if (acik)
+                if (gazKokusu)
                     app.Bildir("uyari", "Gaz kokusu bildirimi: müşteriye gaz vanasını kapatmasını, elektrik düğmelerine dokunmadan ortamı havalandırmasını ve 187 Doğalgaz Acil hattını aramasını söyleyin.");
                 if (!s.Bos("geri_donus"))
                     app.Bildir("uyari", "Bu kayıt aynı cihazdaki önceki işe \"geri dönüş\" olarak bağlandı.");
@@ -334,7 +334,7 @@ namespace UstaRota
         static UIElement MusteriKarti(Uygulama app, Kayit mu, string q, HashSet<long> isaretli, Action<object> git)
         {
             var cihazlar = app.Listele("cihaz", new Kosul { ["musteri_id"] = mu.Id }, order: "id ASC");
-            var som = cihazlar.Select(c =>
+            var cihazSatirlari = cihazlar.Select(c =>
             {
                 // One query per device for the last service and one count for open jobs, so a
                 // customer with many devices costs two queries per device.
@@ -367,7 +367,7 @@ namespace UstaRota
             {
                 new TabloSutunu("Cihaz"), new TabloSutunu("Tür / marka / model", false, "2*"), new TabloSutunu("Garanti"),
                 new TabloSutunu("Son servis", false, "1.5*"), new TabloSutunu(string.Empty), new TabloSutunu(string.Empty),
-            }, som, null, r => Gezgin.Ac("cihaz", cihazlar[r].Id), "Kayıtlı cihaz yok; \"Yeni cihaz\" ile ekleyin."));
+            }, cihazSatirlari, null, r => Gezgin.Ac("cihaz", cihazlar[r].Id), "Kayıtlı cihaz yok; \"Yeni cihaz\" ile ekleyin."));
             return Kart(icerik, baslik, sagUst);
         }
 

@@ -38,14 +38,14 @@ public static class PlanlamaSayfasi
         // numeric; otherwise 0, which matches no record.
         var secili = Ur.Metin(b.Al("v")) == "servis_kaydi" && Cevir.SayisalMi(Ur.Metin(b.Al("id")))
             ? Cevir.Tam(Ur.Metin(b.Al("id"))) : 0L;
-        var tekns = app.Listele("teknisyen", new Kosul { ["aktif"] = 1 }, "ad_soyad ASC");
+        var teknisyenler = app.Listele("teknisyen", new Kosul { ["aktif"] = 1 }, "ad_soyad ASC");
         var gunGirdi = Ui.Tarih(null, DateTime.ParseExact(tarih, "yyyy-MM-dd", Inv));
         gunGirdi.Width = 150;
         // Clears all parameters so a selected record id does not carry over to another day.
         void Git(string t) { b.Parametreler.Clear(); b.Parametreler["tarih"] = t; b.Yenile(); }
         // After any write, success announces a change to "servis_kaydi" listeners; the page is
         // refreshed whether or not the write succeeded.
-        void Kayit(Action a) { if (KayitIslemleri.Dene(app, a)) KayitIslemleri.Duyur("servis_kaydi", 0); b.Yenile(); }
+        void Kaydet(Action a) { if (KayitIslemleri.Dene(app, a)) KayitIslemleri.Duyur("servis_kaydi", 0); b.Yenile(); }
 
         var ust = new WrapPanel();
         var ustOgeler = new List<FrameworkElement> {
@@ -67,18 +67,18 @@ public static class PlanlamaSayfasi
             .ThenBy(s => s.Metin("kayit_tarihi"), StringComparer.Ordinal).ToList();
         // Loaded once per technician and reused for both the totals and the cards, so both show
         // the same lists.
-        var gunlukKayitlar = tekns.ToDictionary(t => t.Id, t => Gunluk(app, t.Id, tarih));
+        var gunlukKayitlar = teknisyenler.ToDictionary(t => t.Id, t => Gunluk(app, t.Id, tarih));
         var planlanan = gunlukKayitlar.Values.Sum(l => l.Count);
         // Each technician counts at least 1 even with a capacity of 0 or below, so the total is
         // never 0 when any technician is active. Example: capacities 0, 4, 6 give 11.
-        var kapasite = tekns.Sum(t => Math.Max(1L, t.Tam("gunluk_kapasite")));
+        var kapasite = teknisyenler.Sum(t => Math.Max(1L, t.Tam("gunluk_kapasite")));
         f.Children.Add(Ui.DengeliIzgara(new UIElement[] {
             Ui.Istatistik("Atanmamış iş", atanmamis.Count.ToString(Inv), "telefon", atanmamis.Count > 0 ? "kirmizi" : "gri",
                 alt: atanmamis.Count(s => s.Metin("oncelik") is "acil" or "cok_acil") + " acil"),
             Ui.Istatistik("Planlanan iş", planlanan.ToString(Inv), "takvim", "mavi", CY.Veri.Tr.TarihBicim(tarih)),
             Ui.Istatistik("Kapasite doluluğu", kapasite > 0 ? CY.Veri.Tr.SayiKisa((decimal)planlanan / kapasite * 100m) + " %" : "—", "grafik", "mor",
                 planlanan + " / " + kapasite + " iş"),
-            Ui.Istatistik("Aktif teknisyen", tekns.Count.ToString(Inv), "baret", "turkuaz")
+            Ui.Istatistik("Aktif teknisyen", teknisyenler.Count.ToString(Inv), "baret", "turkuaz")
         }, 4, 16, 220));
 
         // At most 40 of up to 200 unassigned jobs get rows, since each row runs its own assignment
@@ -101,7 +101,7 @@ public static class PlanlamaSayfasi
                 var tid = Cevir.Tam(tekSecim.SeciliDeger);
                 // An empty or non-numeric selection converts to 0 and the click does nothing.
                 if (tid == 0) return;
-                Kayit(() =>
+                Kaydet(() =>
                 {
                     var rec = app.Bul("servis_kaydi", sid) ?? throw new Hata("Servis kaydı bulunamadı.");
                     // Suggestions are recomputed against the freshly read record at click time, so
@@ -138,12 +138,12 @@ public static class PlanlamaSayfasi
 
         // ---- Teknisyen kartları (iş sırası + günlük liste + rota) ----
         var kartlar = new List<UIElement>();
-        foreach (var t in tekns)
+        foreach (var t in teknisyenler)
         {
             var tid = t.Id;
             var isler = gunlukKayitlar[tid];
             var tekKapasite = Math.Max(1L, t.Tam("gunluk_kapasite"));
-            var satirlar1 = new List<object[]>();
+            var isSatirlari = new List<object[]>();
             var linkler = new List<string>();
             for (var i = 0; i < isler.Count; i++)
             {
@@ -154,15 +154,15 @@ public static class PlanlamaSayfasi
                 var wa = Ur.Wa(musteri?.MetinVeyaNull("telefon"), Ur.MesajMetni(app, "randevu", srv));
                 var islemler = Ui.Yatay(4);
                 // tid and sid are copied per iteration so each button acts on its own job.
-                void Rota(bool yukari) { Kayit(() => Sira(app, tid, tarih, sid, yukari)); }
+                void Rota(bool yukari) { Kaydet(() => Sira(app, tid, tarih, sid, yukari)); }
                 if (i > 0) islemler.Children.Add(Ui.SimgeButon("yukari", "Rotada yukarı al", () => Rota(true)));
                 if (i < isler.Count - 1) islemler.Children.Add(Ui.SimgeButon("asagi", "Rotada aşağı al", () => Rota(false)));
                 if (wa != null) islemler.Children.Add(Ui.SimgeButon("whatsapp", "Randevu mesajı (WhatsApp)",
                     () => Ileti.Baglanti(wa)));
                 // Removal is offered only for jobs not yet started, matching the check in Kaldir.
                 if (srv.Metin("durum") is "yeni" or "planlandi")
-                    islemler.Children.Add(Ui.SimgeButon("kapat", "Atamayı kaldır", () => Kayit(() => Kaldir(app, sid))));
-                satirlar1.Add(new object[]
+                    islemler.Children.Add(Ui.SimgeButon("kapat", "Atamayı kaldır", () => Kaydet(() => Kaldir(app, sid))));
+                isSatirlari.Add(new object[]
                 {
                     Ui.Kalin((i + 1).ToString(Inv)),
                     Ur.Sec(Ur.Aralik, srv.Metin("planlanan_aralik"), "—"),
@@ -174,7 +174,7 @@ public static class PlanlamaSayfasi
             }
             var iceri = Ui.Dikey(10,
                 Ui.Tablo(new[] { new TabloSutunu("#"), new TabloSutunu("Saat"), new TabloSutunu("İş", false, "*", 160), new TabloSutunu("") },
-                    satirlar1, null, i => Gezgin.Ac("servis_kaydi", isler[i].Id), "Bu gün için iş yok.", true, null, false));
+                    isSatirlari, null, i => Gezgin.Ac("servis_kaydi", isler[i].Id), "Bu gün için iş yok.", true, null, false));
             if (isler.Count > 0)
             {
                 var rota = new WrapPanel();
@@ -185,15 +185,15 @@ public static class PlanlamaSayfasi
                     rota.Children.Add(Ui.Buton("Rota" + (i > 0 ? " (" + (i + 1) + ")" : "") + " — Google Maps", "ikincil", "harita", () => Ileti.Baglanti(link)));
                 }
                 rota.Children.Add(Ui.Buton("Günlük liste", "hayalet", "yazdir", () => GunlukListe(app, t, tarih)));
-                rota.Children.Add(Ui.Buton("Randevu mesajlarını kaydet", "hayalet", "onay", () => Kayit(() => RandevuKaydet(app, tid, tarih)), "WhatsApp bağlantılarıyla gönderdiğiniz randevu bildirimlerini mesaj kaydına yazar"));
+                rota.Children.Add(Ui.Buton("Randevu mesajlarını kaydet", "hayalet", "onay", () => Kaydet(() => RandevuKaydet(app, tid, tarih)), "WhatsApp bağlantılarıyla gönderdiğiniz randevu bildirimlerini mesaj kaydına yazar"));
                 foreach (var o in rota.Children) ((FrameworkElement)o).Margin = new Thickness(0, 0, 8, 6);
                 iceri.Children.Add(rota);
             }
             // Red when over capacity, yellow when exactly full. Example: 5 jobs with capacity 4 is
             // red, 4 with 4 is yellow.
-            var enErgin = isler.Count > tekKapasite ? "kirmizi" : isler.Count == tekKapasite ? "sari" : "yesil";
+            var kapasiteRengi = isler.Count > tekKapasite ? "kirmizi" : isler.Count == tekKapasite ? "sari" : "yesil";
             kartlar.Add(Ui.Kart(iceri, t.Metin("ad_soyad") + " · " + isler.Count + " / " + tekKapasite,
-                Ui.Yatay(6, Ui.Rozet(isler.Count > tekKapasite ? "Kapasite aşıldı" : CY.Veri.Tr.Kisalt(t.Metin("bolgeler"), 34), enErgin),
+                Ui.Yatay(6, Ui.Rozet(isler.Count > tekKapasite ? "Kapasite aşıldı" : CY.Veri.Tr.Kisalt(t.Metin("bolgeler"), 34), kapasiteRengi),
                     !t.Bos("fgaz_belge_bitis") && string.CompareOrdinal(t.Metin("fgaz_belge_bitis"), tarih) < 0 ? Ui.Rozet("F-gaz belgesi geçersiz", "kirmizi") : null)));
         }
         f.Children.Add(kartlar.Count > 0 ? Ui.Izgara(kartlar, 2, 16, 460)

@@ -301,12 +301,12 @@ public static class Ur
     }
     public static string DogrulamaKodu(Uygulama app, Kayit s)
     {
-        var gvde = s.Metin("servis_no") + "|" + Gun(s.Metin("teslim_tarihi")) + "|" + Yuvarla(s.Ondalik("genel_toplam"), 2).ToString("0.00", Inv);
+        var govde = s.Metin("servis_no") + "|" + Gun(s.Metin("teslim_tarihi")) + "|" + Yuvarla(s.Ondalik("genel_toplam"), 2).ToString("0.00", Inv);
         // The receipt code is an HMAC-SHA256 over "servis_no|delivery day|total to 2 decimals",
         // keyed with the stored secret. Only the first 10 hex characters are kept, in upper case,
         // and shown as 5+5 with a hyphen. Changing the service number, the delivery day or the
         // rounded total changes the code. Replacing the secret makes every printed code fail.
-        var kod = Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(GizliAnahtar(app)), Encoding.UTF8.GetBytes(gvde))).Substring(0, 10).ToUpperInvariant();
+        var kod = Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(GizliAnahtar(app)), Encoding.UTF8.GetBytes(govde))).Substring(0, 10).ToUpperInvariant();
         return kod[..5] + "-" + kod[5..];
     }
     /// <summary>Servis no ve fişteki doğrulama kodu ile teslim edilmiş/kapanmış kaydı doğrular; geçersizse null.</summary>
@@ -482,9 +482,9 @@ public static class Ur
             "odeme_hatirlatma" => $"Sayın {kim}, {no} numaralı servis kaydınızdan {Tr.ParaBicim((object?)s["kalan_tutar"] ?? 0, "₺")} tutarında ödeme beklenmektedir.",
             _ => serbestMetin ?? string.Empty,
         };
-        var yKural = YetkiIbaresi(marka!);
+        var yetkiIbaresi = YetkiIbaresi(marka!);
         // The authorisation notice is added only when a brand is known.
-        return govde + (yKural.Length > 0 ? "\n" + yKural : string.Empty) + "\n" + firmaAd + (telBosDegil(firmaTel) ? " · " + Tr.TelefonBicim(firmaTel) : string.Empty);
+        return govde + (yetkiIbaresi.Length > 0 ? "\n" + yetkiIbaresi : string.Empty) + "\n" + firmaAd + (telBosDegil(firmaTel) ? " · " + Tr.TelefonBicim(firmaTel) : string.Empty);
         static bool telBosDegil(string? t) => t is { Length: > 0 };
     }
 

@@ -22,7 +22,7 @@ public static class UrBelgeler
         // Brand and technician are optional; null flows on to YetkiIbaresi and the signature
         // names.
         var marka = s.Bos("marka_id") ? null : app.Bul("marka", s.Tam("marka_id"));
-        var a = s.Bos("teknisyen_id") ? null : app.Bul("teknisyen", s.Tam("teknisyen_id"));
+        var teknisyen = s.Bos("teknisyen_id") ? null : app.Bul("teknisyen", s.Tam("teknisyen_id"));
         var kalemler = app.Kalemler("servis_kaydi", s.Id);
         // Both "teslim_edildi" and "kapandi" count as delivered, which drives the delivery date
         // and the verification code.
@@ -96,39 +96,39 @@ public static class UrBelgeler
         // column count.
         if (satirlar.Count == 0) satirlar.Add(new[] { "Ücretlendirilen satır yok.", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty });
         b.Tablo(["Tür", "Parça / hizmet", "Miktar", "Birim fiyat", "İsk.", "Tutar", "Müşteriye (KDV dahil)"], satirlar, sagaYasla: [2, 3, 4, 5, 6]);
-        var satırTablo = new List<(string, string)>();
+        var toplamlar = new List<(string, string)>();
         // The 0.009 margin keeps sub-kuruş rounding differences from printing a warranty-covered
         // line; e.g. brut 1000.00 vs ara 999.995 shows nothing, 1000 vs 850 shows 150.
-        if (s.Ondalik("brut_toplam") > s.Ondalik("ara_toplam") + 0.009m) satırTablo.Add(("Garanti kapsamındaki tutar", Tr.ParaBicim(s.Ondalik("brut_toplam") - s.Ondalik("ara_toplam"), "₺")));
-        satırTablo.Add(("Ara toplam", Tr.ParaBicim(s["ara_toplam"], "₺")));
-        satırTablo.Add(("KDV", Tr.ParaBicim(s["kdv_toplam"], "₺")));
-        satırTablo.Add(("Tahsil edilen", Tr.ParaBicim(s["tahsil_edilen"], "₺")));
-        satırTablo.Add(("Kalan", Tr.ParaBicim(s["kalan_tutar"], "₺")));
-        satırTablo.Add(("Genel toplam", Tr.ParaBicim(s["genel_toplam"], "₺")));
-        b.Toplamlar(satırTablo);
+        if (s.Ondalik("brut_toplam") > s.Ondalik("ara_toplam") + 0.009m) toplamlar.Add(("Garanti kapsamındaki tutar", Tr.ParaBicim(s.Ondalik("brut_toplam") - s.Ondalik("ara_toplam"), "₺")));
+        toplamlar.Add(("Ara toplam", Tr.ParaBicim(s["ara_toplam"], "₺")));
+        toplamlar.Add(("KDV", Tr.ParaBicim(s["kdv_toplam"], "₺")));
+        toplamlar.Add(("Tahsil edilen", Tr.ParaBicim(s["tahsil_edilen"], "₺")));
+        toplamlar.Add(("Kalan", Tr.ParaBicim(s["kalan_tutar"], "₺")));
+        toplamlar.Add(("Genel toplam", Tr.ParaBicim(s["genel_toplam"], "₺")));
+        b.Toplamlar(toplamlar);
         // The amount in words is printed only for a positive grand total; zero or negative totals
         // get no note.
         if (s.Ondalik("genel_toplam") > 0) b.Not($"Yalnız {Tr.Yaziyla(s.Ondalik("genel_toplam"))}.");
 
-        var satirlar3 = new List<string>();
+        var notlar = new List<string>();
         var yetki = Ur.YetkiIbaresi(marka);
-        if (yetki.Length > 0) satirlar3.Add($"**{K(yetki)}**");
-        satirlar3.Add($"Yapılan işçilik {app.SektorAyarTam("iscilik_garanti_ay", 6)} ay süreyle servis garantisindedir. Değiştirilen parçalar " +
+        if (yetki.Length > 0) notlar.Add($"**{K(yetki)}**");
+        notlar.Add($"Yapılan işçilik {app.SektorAyarTam("iscilik_garanti_ay", 6)} ay süreyle servis garantisindedir. Değiştirilen parçalar " +
             (garantili ? "garanti kapsamında üreticiye iade edilir." : "talep edilirse tüketiciye teslim edilir."));
         // The verification code is shown only once the device is delivered or the record is
         // closed.
         if (teslimEdildi)
         {
             var tel = app.Ayar("firma_telefon");
-            satirlar3.Add($"Fiş doğrulama kodu: **{Ur.DogrulamaKodu(app, s)}** — fişin servisimize ait olduğunu {(string.IsNullOrEmpty(tel) ? "servisimizi" : Tr.TelefonBicim(tel))} arayarak fiş no ve bu kodla doğrulayabilirsiniz.");
+            notlar.Add($"Fiş doğrulama kodu: **{Ur.DogrulamaKodu(app, s)}** — fişin servisimize ait olduğunu {(string.IsNullOrEmpty(tel) ? "servisimizi" : Tr.TelefonBicim(tel))} arayarak fiş no ve bu kodla doğrulayabilirsiniz.");
         }
         // The electronic-delivery statement appears only when a channel is set and it is not
         // paper.
         if (!s.Bos("fis_gonderim") && s.Metin("fis_gonderim") != "kagit")
-            satirlar3.Add($"Bu fiş tüketicinin talebiyle {K(app.Goster("servis_kaydi", "fis_gonderim", s["fis_gonderim"]))} yoluyla kalıcı veri saklayıcısıyla iletilmiştir" +
+            notlar.Add($"Bu fiş tüketicinin talebiyle {K(app.Goster("servis_kaydi", "fis_gonderim", s["fis_gonderim"]))} yoluyla kalıcı veri saklayıcısıyla iletilmiştir" +
                 (s.Bos("tuketici_onay") ? "." : "; tüketici alındığını onaylamıştır.") + " Tüketici isterse kâğıt nüsha verilir.");
-        b.Not(string.Join("\n", satirlar3));
-        b.Imzalar(new Imza("Servis yetkilisi", a?.Metin("ad_soyad")), new Imza("Tüketici", m?.Metin("ad_soyad")));
+        b.Not(string.Join("\n", notlar));
+        b.Imzalar(new Imza("Servis yetkilisi", teknisyen?.Metin("ad_soyad")), new Imza("Tüketici", m?.Metin("ad_soyad")));
     }
 
     /// <summary>

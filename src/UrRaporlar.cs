@@ -115,11 +115,11 @@ public static class UrRaporlar
             // outside the period and is then not in iscilikler; its labor is summed from the
             // database instead. Example: 1,000 ₺ labor, 10 % bonus rate, 0.5 deduction gives 1,000
             // × 10 / 100 × 0.5 = 50 ₺.
-            foreach (var g in geriDonen) kesinti += (iscilikler.TryGetValue(g.Id, out var wi) ? wi : app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `servis_kalem` WHERE `servis_kaydi_id` = ? AND `kalem_turu` IN ('iscilik','montaj')", g.Id))
+            foreach (var g in geriDonen) kesinti += (iscilikler.TryGetValue(g.Id, out var kayitliIscilik) ? kayitliIscilik : app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `servis_kalem` WHERE `servis_kaydi_id` = ? AND `kalem_turu` IN ('iscilik','montaj')", g.Id))
                 * tek.Ondalik("prim_orani") / 100 * kesintiOrani;
             // Collections are filtered by payment date and collector, not by delivered jobs, so
             // they can include payments for work done in other periods.
-            decimal teslimatTutar = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `tahsilat` WHERE `tahsil_eden_id` = ? AND `tarih` >= ? AND `tarih` <= ?", tek.Id, bas + " 00:00:00", bit + " 23:59:59");
+            decimal tahsilTutar = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `tahsilat` WHERE `tahsil_eden_id` = ? AND `tarih` >= ? AND `tarih` <= ?", tek.Id, bas + " 00:00:00", bit + " 23:59:59");
             // The bonus is clamped at zero so heavy comeback deductions never produce a negative
             // payout. Example: 4,000 ₺ labor at 10 % plus 8 jobs × 25 ₺ minus 50 ₺ gives 400 + 200
             // − 50 = 550 ₺.
@@ -129,13 +129,13 @@ public static class UrRaporlar
             {
                 tek.Metin("ad_soyad"), servisler.Count.ToString(Inv), geriDonen.Count.ToString(Inv),
                 servisler.Count > 0 ? Tr.SayiKisa(geriDonen.Count * 100m / servisler.Count, 1) + " %" : "—",
-                Tr.ParaBicim(iscilik, "₺"), Tr.ParaBicim(parca, "₺"), Tr.ParaBicim(teslimatTutar, "₺"),
+                Tr.ParaBicim(iscilik, "₺"), Tr.ParaBicim(parca, "₺"), Tr.ParaBicim(tahsilTutar, "₺"),
                 puanlar.Count > 0 ? Tr.SayiKisa((decimal)puanlar.Sum() / puanlar.Count, 1) + " / 5" : "—",
                 kesinti > 0 ? Ui.IkiSatir(Tr.ParaBicim(prim, "₺"), "geri dönüş kesintisi " + Tr.ParaBicim(kesinti, "₺")) : Ui.Kalin(Tr.ParaBicim(prim, "₺")),
             });
             // idler stays index-aligned with satirlar so a clicked row opens the matching
             // technician.
-            idler.Add(tek.Id); tumIs += servisler.Count; tumIscilik += iscilik; tumParca += parca; tumTahsil += teslimatTutar; tumPrim += prim;
+            idler.Add(tek.Id); tumIs += servisler.Count; tumIscilik += iscilik; tumParca += parca; tumTahsil += tahsilTutar; tumPrim += prim;
         }
 
         var tablo = Ui.Tablo(new[] { new TabloSutunu("Teknisyen", false, "1.3*", 120), new TabloSutunu("Tamamlanan iş", true, "*", 112), new TabloSutunu("Geri dönüş", true, "*", 90),
@@ -269,10 +269,10 @@ public static class UrRaporlar
             // Days held are counted from the oldest open cash collection, so one old entry flags
             // the whole amount held by that technician.
             int gece = Ur.GunFarki(g.Metin("en_eski"), Tr.Bugun());
-            UIElement? gecWa = gece >= 1 ? Ui.Yatay(8, Ui.Yazi(Tr.TarihBicim(g["en_eski"])), Ui.Rozet(gece + " gündür teslim edilmedi", "kirmizi")) : Ui.Yazi(Tr.TarihBicim(g["en_eski"]));
+            UIElement? enEski = gece >= 1 ? Ui.Yatay(8, Ui.Yazi(Tr.TarihBicim(g["en_eski"])), Ui.Rozet(gece + " gündür teslim edilmedi", "kirmizi")) : Ui.Yazi(Tr.TarihBicim(g["en_eski"]));
             // A missing collector reads as 0 and is shown as "—"; the row click skips id 0 and so
             // opens no list.
-            tekIdler.Add(g.Tam("tahsil_eden_id")); teknisyende.Add(new object?[] { g.Bos("tahsil_eden_id") ? "—" : app.GorunumAdi("teknisyen", g.Tam("tahsil_eden_id")), g.Tam("adet").ToString(Inv), Ui.Kalin(Tr.ParaBicim(g["tutar"], "₺")), gecWa });
+            tekIdler.Add(g.Tam("tahsil_eden_id")); teknisyende.Add(new object?[] { g.Bos("tahsil_eden_id") ? "—" : app.GorunumAdi("teknisyen", g.Tam("tahsil_eden_id")), g.Tam("adet").ToString(Inv), Ui.Kalin(Tr.ParaBicim(g["tutar"], "₺")), enEski });
             tekToplam += g.Ondalik("tutar");
         }
         var tekTablo = Ui.Tablo(new TabloSutunu[] { "Teknisyen", new TabloSutunu("Tahsilat", true, "Auto"), new TabloSutunu("Bekleyen nakit", true, "Auto"), new TabloSutunu("En eski", false, "1.3*") },
