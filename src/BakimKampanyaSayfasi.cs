@@ -61,9 +61,8 @@ public static class BakimKampanyaSayfasi
     public static long Randevu(Uygulama app, long cihazId, string kod)
     {
         var cihaz = app.Bul("cihaz", cihazId) ?? throw new Hata("Cihaz bulunamadı.");
-        // The lookup result is discarded on purpose. An unknown device type leaves grup null, so
-        // the klima fee setting is used.
-        _ = Ur.CihazGrup.TryGetValue(cihaz.Metin("cihaz_turu"), out var grup);
+        // An unknown device type leaves grup null, so the klima fee setting is used.
+        Ur.CihazGrup.TryGetValue(cihaz.Metin("cihaz_turu"), out var grup);
         // With the defaults, 1200 at 20% VAT gives an estimated amount of 1200 × 1.20 = 1440.00,
         // matching the labour line's unit price and VAT rate.
         decimal ucret = app.SektorAyarOndalik(grup == "kombi" ? "bakim_ucreti_kombi" : "bakim_ucreti_klima", 1200m);

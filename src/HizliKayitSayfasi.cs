@@ -160,8 +160,6 @@ namespace UstaRota
                 tarih.Width = 140;
                 var aralik = Ui.Secim(default, Ogeler(Ur.Aralik), s.MetinVeyaNull("planlanan_aralik"), "Saat");
                 aralik.Width = 130;
-                // Ids are copied to locals so each button closure captures its own technician.
-                var sid = s.Id; var tid = t.Id;
                 var atamaBtn = Buton("Ata", o.Engel == null ? "ana" : "ikincil", "onay", () =>
                 {
                     // With no date picked, the assignment falls back to today rather than the
@@ -169,10 +167,10 @@ namespace UstaRota
                     var gun = tarih.Deger?.ToString("yyyy-MM-dd", Inv) ?? Tr.Bugun();
                     // The route order is the next free position for that technician on the chosen
                     // day, computed at click time.
-                    if (KayitIslemleri.Dene(app, () => app.Kaydet("servis_kaydi", new Kayit { ["teknisyen_id"] = tid, ["planlanan_tarih"] = gun, ["planlanan_aralik"] = aralik.SeciliDeger, ["rota_sira"] = Ur.SonrakiSira(app, tid, gun) }, sid)))
+                    if (KayitIslemleri.Dene(app, () => app.Kaydet("servis_kaydi", new Kayit { ["teknisyen_id"] = t.Id, ["planlanan_tarih"] = gun, ["planlanan_aralik"] = aralik.SeciliDeger, ["rota_sira"] = Ur.SonrakiSira(app, t.Id, gun) }, s.Id)))
                     {
-                        KayitIslemleri.Duyur("servis_kaydi", sid);
-                        app.Bildir("basari", "İş " + app.GorunumAdi("teknisyen", tid) + " adlı teknisyene " + Tr.TarihBicim(gun) + " için atandı.");
+                        KayitIslemleri.Duyur("servis_kaydi", s.Id);
+                        app.Bildir("basari", "İş " + app.GorunumAdi("teknisyen", t.Id) + " adlı teknisyene " + Tr.TarihBicim(gun) + " için atandı.");
                         Gezgin.Sayfa("planlama", new { tarih = gun });
                     }
                 });
@@ -180,10 +178,9 @@ namespace UstaRota
                 return new object[] { t.Metin("ad_soyad"), Ui.Rozet(o.Skor.ToString(Inv), o.Skor >= 70 ? "yesil" : o.Skor >= 40 ? "sari" : "gri"), o.Yuk + " / " + o.Kapasite, o.Notlar.Count > 0 ? string.Join(", ", o.Notlar) : "uygun", Yatay(6, tarih, aralik, atamaBtn) };
             }).ToList();
 
-            var sidAc = s.Id;
             var k = Dikey(12,
                 TanimListesi(
-                    ("Servis no", Ui.Baglanti(s.Metin("servis_no"), () => Gezgin.Ac("servis_kaydi", sidAc))),
+                    ("Servis no", Ui.Baglanti(s.Metin("servis_no"), () => Gezgin.Ac("servis_kaydi", s.Id))),
                     ("Müşteri", mu?.Metin("ad_soyad") + " · " + Tr.TelefonBicim(mu?.Metin("telefon"))),
                     ("Garanti kapsamı", Ui.SecimRozeti(app, "servis_kaydi", "garanti_kapsami", s["garanti_kapsami"])),
                     ("Azami tamir bitişi", Tr.TarihBicim(s["azami_bitis"]) + " (" + app.SektorAyarTam("azami_is_gunu", 20) + " iş günü kuralı)")));
@@ -418,7 +415,7 @@ namespace UstaRota
                     var mk = CY.Veri.Cevir.Tam(marka.SeciliDeger);
                     cid = app.Kaydet("cihaz", new Kayit
                     {
-                        ["musteri_id"] = mid, ["cihaz_turu"] = cihazTuru.SeciliDeger, ["marka_id"] = mk != 0 ? (object)mk : null,
+                        ["musteri_id"] = mid, ["cihaz_turu"] = cihazTuru.SeciliDeger, ["marka_id"] = mk != 0 ? mk : null,
                         ["model"] = model.Deger.Trim(), ["seri_no"] = seri.Deger.Trim(), ["satin_alma_tarihi"] = satin.Deger?.ToString("yyyy-MM-dd", Inv),
                         ["bulundugu_yer"] = yer.Deger.Trim(),
                     });

@@ -235,7 +235,7 @@ public static class SahaSayfasi
         {
             // Technician is taken from the "tek" parameter; failing that, from the record the page
             // was opened for; failing that, the first active technician by name.
-            long tekId = Cevir.SayisalMi(Ur.Metin(b.Al("tek", default(string)))) ? Cevir.Tam(Ur.Metin(b.Al("tek", default(string)))) : 0;
+            long tekId = Cevir.SayisalMi(Ur.Metin(b.Al("tek"))) ? Cevir.Tam(Ur.Metin(b.Al("tek"))) : 0;
             if (tekId == 0 && Ur.Metin(b.Al("v", string.Empty)) == "servis_kaydi" && b.Id is long kayitId)
                 tekId = app.Bul("servis_kaydi", kayitId)?.Tam("teknisyen_id") ?? 0;
             tek = tekId != 0 ? app.Bul("teknisyen", tekId) : null;
@@ -254,7 +254,7 @@ public static class SahaSayfasi
         // format, which ParseExact below relies on.
         string tarih = Ur.TarihGecerli(Ur.Metin(b.Al("tarih", string.Empty))) ?? Tr.Bugun();
         long? aracDepo = tek.Bos("depo_id") ? null : tek.Tam("depo_id");
-        long acikId = Cevir.SayisalMi(Ur.Metin(b.Al("acik", default(string)))) ? Cevir.Tam(Ur.Metin(b.Al("acik", default(string)))) : 0;
+        long acikId = Cevir.SayisalMi(Ur.Metin(b.Al("acik"))) ? Cevir.Tam(Ur.Metin(b.Al("acik"))) : 0;
 
         List<Kayit> isler = app.Listele("servis_kaydi", new Kosul
         {

@@ -64,13 +64,11 @@ public static class TamirTakipSayfasi
             var sonBilgi = app.Db.DegerMetin("SELECT MAX(`tarih`) FROM `mesaj_kaydi` WHERE `servis_kaydi_id` = ? AND `durum` = 'gonderildi'", s.Id);
             string mesaj = s.Metin("durum") == "parca_bekliyor" ? Ur.MesajMetni(app, "parca_bekliyor", s) : Ur.MesajMetni(app, "serbest", s, DurumMetni(app, s));
             string? wa = Ur.Wa(mus?.MetinVeyaNull("telefon"), mesaj);
-            // The id is copied into a local so each button closure keeps its own row's id.
-            long sid = s.Id;
             var islem = Ui.Dikey(4);
             // The WhatsApp button only appears when a link could be built from the customer's
             // phone; "Bildirildi" is always offered.
             if (wa != null) islem.Children.Add(Ui.Buton("Bilgilendir", "ikincil", "whatsapp", () => Ileti.Baglanti(wa)));
-            islem.Children.Add(Ui.Buton("Bildirildi", "hayalet", "onay", () => Calistir(() => Bildirildi(app, sid), "mesaj_kaydi"), "Gönderdiğiniz bilgilendirmeyi mesaj kaydına yazar"));
+            islem.Children.Add(Ui.Buton("Bildirildi", "hayalet", "onay", () => Calistir(() => Bildirildi(app, s.Id), "mesaj_kaydi"), "Gönderdiğiniz bilgilendirmeyi mesaj kaydına yazar"));
             // parça sütunu
             UIElement parcaSut = Ui.Yazi("—", true, 13);
             if (sip != null)

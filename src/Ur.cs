@@ -473,13 +473,13 @@ public static class Ur
             "kayit_alindi" => $"Sayın {kim}, {etiket} için arıza kaydınız {no} numarasıyla alınmıştır. Randevu için en kısa sürede sizi arayacağız.",
             "randevu" => $"Sayın {kim}, {no} numaralı servis kaydınız için teknisyenimiz {Tr.TarihBicim(s["planlanan_tarih"] ?? Tr.Bugun())} günü {Sec(Aralik, s.Metin("planlanan_aralik"), "gün içinde")} saatleri arasında adresinizde olacaktır.",
             "teknisyen_yolda" => $"Sayın {kim}, teknisyenimiz {(!s.Bos("teknisyen_id") ? app.GorunumAdi("teknisyen", s.Tam("teknisyen_id")) : "teknisyenimiz")} {no} numaralı kaydınız için yola çıktı.",
-            "ucret_onayi" => $"Sayın {kim}, {etiket} için tespit edilen arızanın tahmini onarım bedeli {Tr.ParaBicim((object?)s["tahmini_tutar"] ?? s["genel_toplam"] ?? 0, "₺")} (KDV dahil). Onaylıyorsanız lütfen bu mesajı \"ONAY\" yazarak yanıtlayın.",
+            "ucret_onayi" => $"Sayın {kim}, {etiket} için tespit edilen arızanın tahmini onarım bedeli {Tr.ParaBicim(s["tahmini_tutar"] ?? s["genel_toplam"] ?? 0, "₺")} (KDV dahil). Onaylıyorsanız lütfen bu mesajı \"ONAY\" yazarak yanıtlayın.",
             "parca_bekliyor" => $"Sayın {kim}, {no} numaralı kaydınızdaki {etiket} için gerekli parça sipariş edilmiştir. Tahmini geliş: {(s.Id != 0 && AcikSiparis(app, s.Id) is { } p && !p.Bos("beklenen_tarih") ? Tr.TarihBicim(p["beklenen_tarih"]) : "en kısa sürede")}. Parça gelince randevu için sizi arayacağız.",
             "parca_geldi" => $"Sayın {kim}, {no} numaralı kaydınız için beklenen parça gelmiştir. Montaj randevusu için sizi arayacağız.",
             // The code hashes the delivery day, so it is given only once the job is delivered.
-            "tamamlandi" => $"Sayın {kim}, {no} numaralı servis işleminiz tamamlanmıştır. Tutar: {Tr.ParaBicim((object?)s["genel_toplam"] ?? 0, "₺")}.{(s.Bos("teslim_tarihi") ? string.Empty : $" Fiş doğrulama kodu: {DogrulamaKodu(app, s)}.")}",
+            "tamamlandi" => $"Sayın {kim}, {no} numaralı servis işleminiz tamamlanmıştır. Tutar: {Tr.ParaBicim(s["genel_toplam"] ?? 0, "₺")}.{(s.Bos("teslim_tarihi") ? string.Empty : $" Fiş doğrulama kodu: {DogrulamaKodu(app, s)}.")}",
             "bakim_hatirlatma" => $"Sayın {kim}, {etiket} cihazınızın periyodik bakım zamanı {(cihaz != null && !cihaz.Bos("sonraki_bakim") ? Tr.TarihBicim(cihaz["sonraki_bakim"]) : "geldi")}. Sezon öncesi bakım randevusu için bu mesajı yanıtlayabilirsiniz. Ticari ileti almak istemiyorsanız RET yazın.",
-            "odeme_hatirlatma" => $"Sayın {kim}, {no} numaralı servis kaydınızdan {Tr.ParaBicim((object?)s["kalan_tutar"] ?? 0, "₺")} tutarında ödeme beklenmektedir.",
+            "odeme_hatirlatma" => $"Sayın {kim}, {no} numaralı servis kaydınızdan {Tr.ParaBicim(s["kalan_tutar"] ?? 0, "₺")} tutarında ödeme beklenmektedir.",
             _ => serbestMetin ?? string.Empty,
         };
         var yetkiIbaresi = YetkiIbaresi(marka!);

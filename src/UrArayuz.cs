@@ -119,7 +119,7 @@ public static class UrArayuz
         var govde = Ui.Dikey(10, Ui.Izgara(istat, sutun: 2, bosluk: 10));
 
         long esik = app.SektorAyarTam("degisim_esigi", 4L);
-        // An threshold of zero turns the replacement/refund warning off. Otherwise the warning
+        // A threshold of zero turns the replacement/refund warning off. Otherwise the warning
         // fires when the 12-month fault count reaches the threshold, default 4, while the device
         // is under official warranty.
         if (Ur.ResmiGarantide(c) && esik > 0 && arizaSayisi >= esik)
@@ -128,11 +128,8 @@ public static class UrArayuz
 
         if (app.Kimlik.RolIzinli(new[] { "operator" }))
         {
-            // The id is copied into a local so the button lambda captures a plain value instead of
-            // the record.
-            long id = c.Id;
             govde.Children.Add(Ui.Buton("Arıza kaydı aç", "ana", "ekle",
-                () => Gezgin.Sayfa("hizli-kayit", new { cihaz = id })));
+                () => Gezgin.Sayfa("hizli-kayit", new { cihaz = c.Id })));
         }
         return Ui.Bolum("Cihaz özeti", govde);
     }

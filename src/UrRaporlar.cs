@@ -96,7 +96,7 @@ public static class UrRaporlar
                     // warranty jobs, while parts count only at their charged amount, so a fully
                     // covered part adds 0.
                     if (tur is "iscilik" or "montaj") hesapIscilik += k.Ondalik("tutar");
-                    else if (k.Metin("kalem_turu") == "parca") parca += k.Ondalik("ucretli_tutar");
+                    else if (tur == "parca") parca += k.Ondalik("ucretli_tutar");
                 }
                 // Labor per job is kept so a comeback against a job from this period can reuse it
                 // without another query.
@@ -192,7 +192,7 @@ public static class UrRaporlar
             // Jobs in a closed state can only come from the delivered set, so they are labeled as
             // late delivery; the rest are still open.
             string neden = durum == "parca_bekliyor" ? "Parça bekleniyor" : durum == "onay_bekliyor" ? "Müşteri onayı bekleniyor" : Ur.Kapali.Contains(durum) ? "Geç teslim" : "Açık iş";
-            return (object?[])new object[] { Ui.Kalin(s.Metin("servis_no")), app.GorunumAdi("musteri", s.Tam("musteri_id")), Ur.Sec(Ur.ServisDurum, durum, durum),
+            return new object?[] { Ui.Kalin(s.Metin("servis_no")), app.GorunumAdi("musteri", s.Tam("musteri_id")), Ur.Sec(Ur.ServisDurum, durum, durum),
                 Tr.TarihBicim(s["azami_baslangic"]), Tr.TarihBicim(s["azami_bitis"]), neden };
         }).ToList();
         var asanTablo = Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Servis", false, "Auto"), "Müşteri", "Durum", new TabloSutunu("Başlangıç", false, "Auto"), new TabloSutunu("Azami bitiş", false, "Auto"), "Neden" },
@@ -241,13 +241,13 @@ public static class UrRaporlar
             // Jobs with no recorded status count as not yet entered in the manufacturer portal.
             if (durum == "bekliyor") bekleyen.Add(s);
         }
-        var ozet = gruplar.Select(g => (object?[])new object[]
+        var ozet = gruplar.Select(g => new object?[]
         {
             g.etiket, g.adet.ToString(Inv), Ui.Kalin(Tr.ParaBicim(g.toplam["toplam"], "₺")), Tr.ParaBicim(g.toplam["bekliyor"], "₺"), Tr.ParaBicim(g.toplam["portala_girildi"], "₺"), Tr.ParaBicim(g.toplam["onaylandi"], "₺"), Tr.ParaBicim(g.toplam["odendi"], "₺"), Tr.ParaBicim(g.toplam["itiraz"], "₺")
         }).ToList();
         var ozetTablo = Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Marka · dönem", false, "2*", 190, true), new TabloSutunu("İş", true, "Auto"), new TabloSutunu("Hakediş", true, "*", 100), new TabloSutunu("Portala girilmedi", true, "*", 135), new TabloSutunu("Portala girildi", true, "*", 120), new TabloSutunu("Onaylandı"), new TabloSutunu("Ödendi"), new TabloSutunu("İtiraz") },
             ozet, bos: "Dönemde garanti içi iş yok.");
-        var bekleyenSatir = bekleyen.Select(s => (object?[])new object[] { Ui.Kalin(s.Metin("servis_no")), app.GorunumAdi("marka", s.Tam("marka_id")), s.Metin("uretici_cagri_no"), Tr.TarihBicim(s["teslim_tarihi"]), Tr.ParaBicim(s["hakedis_tutari"], "₺") }).ToList();
+        var bekleyenSatir = bekleyen.Select(s => new object?[] { Ui.Kalin(s.Metin("servis_no")), app.GorunumAdi("marka", s.Tam("marka_id")), s.Metin("uretici_cagri_no"), Tr.TarihBicim(s["teslim_tarihi"]), Tr.ParaBicim(s["hakedis_tutari"], "₺") }).ToList();
         var bekleyenTablo = Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Servis", false, "Auto"), "Marka", "Üretici çağrı no", new TabloSutunu("Teslim", false, "Auto"), new TabloSutunu("Hakediş", true, "Auto") }, bekleyenSatir,
             null, i => { Gezgin.Ac("servis_kaydi", bekleyen[i].Id); }, "Portala girilmeyi bekleyen iş yok.", true, null, false);
         return Ui.Dikey(16, DonemFormu(b, bas, bit), Ui.Kart(ozetTablo, "Marka × dönem garanti hakedişi"), Ui.Kart(bekleyenTablo, "Üretici portalına girilmemiş işler"),
@@ -296,7 +296,7 @@ public static class UrRaporlar
             // count whichever bucket it falls in.
             yas[i] = gun <= 30 ? (v.musteri, v.g0 + k, v.g31, v.g61, v.adet + 1) : gun <= 60 ? (v.musteri, v.g0, v.g31 + k, v.g61, v.adet + 1) : (v.musteri, v.g0, v.g31, v.g61 + k, v.adet + 1);
         }
-        var yasSatir = yas.Select(v => (object?)new object?[] { app.GorunumAdi("musteri", v.musteri), v.adet.ToString(Inv), Tr.ParaBicim(v.g0, "₺"), Tr.ParaBicim(v.g31, "₺"), Tr.ParaBicim(v.g61, "₺"), Ui.Kalin(Tr.ParaBicim(v.g0 + v.g31 + v.g61, "₺")) }).Cast<object?[]>().ToList();
+        var yasSatir = yas.Select(v => new object?[] { app.GorunumAdi("musteri", v.musteri), v.adet.ToString(Inv), Tr.ParaBicim(v.g0, "₺"), Tr.ParaBicim(v.g31, "₺"), Tr.ParaBicim(v.g61, "₺"), Ui.Kalin(Tr.ParaBicim(v.g0 + v.g31 + v.g61, "₺")) }).ToList();
         decimal t0 = yas.Sum(v => v.g0), t31 = yas.Sum(v => v.g31), t61 = yas.Sum(v => v.g61);
         var yasTablo = Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Müşteri", false, "1.6*"), new TabloSutunu("İş", true, "Auto"), new TabloSutunu("0–30 gün"), new TabloSutunu("31–60 gün"), new TabloSutunu("60+ gün"), new TabloSutunu("Toplam") },
             yasSatir, new object?[] { "Toplam", null, Tr.ParaBicim(t0, "₺"), Tr.ParaBicim(t31, "₺"), Tr.ParaBicim(t61, "₺"), Tr.ParaBicim(t0 + t31 + t61, "₺") },

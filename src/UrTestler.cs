@@ -51,7 +51,7 @@ namespace UstaRota
         /// </summary>
         private static long YeniCihaz(Uygulama app, bool garantide, string tur = "kombi")
         {
-            long marka = app.Db.DegerTam("SELECT `id` FROM `marka` WHERE `yetki_durumu` = 'yetkili_servis' AND (`yetki_bitis` IS NULL OR `yetki_bitis` >= ?) ORDER BY `id` LIMIT 1", new object[] { Tr.Bugun() });
+            long marka = app.Db.DegerTam("SELECT `id` FROM `marka` WHERE `yetki_durumu` = 'yetkili_servis' AND (`yetki_bitis` IS NULL OR `yetki_bitis` >= ?) ORDER BY `id` LIMIT 1", Tr.Bugun());
             if (marka == 0L)
             {
                 marka = app.Kaydet("marka", new Kayit
@@ -61,7 +61,7 @@ namespace UstaRota
                     ["hakedis_iscilik_birim"] = 500
                 }, null, null, KaydetSecenek.SessizSecenek);
             }
-            long musteri = app.Db.DegerTam("SELECT `id` FROM `musteri` ORDER BY `id` LIMIT 1", Array.Empty<object>());
+            long musteri = app.Db.DegerTam("SELECT `id` FROM `musteri` ORDER BY `id` LIMIT 1");
             if (musteri == 0L)
             {
                 musteri = app.Kaydet("musteri", new Kayit
@@ -79,7 +79,7 @@ namespace UstaRota
                 ["satin_alma_tarihi"] = Ur.GunEkle(Tr.Bugun(), garantide ? -365 : -2000),
                 ["garanti_suresi_ay"] = 24,
                 ["gaz_tipi"] = tur == "kombi" ? "yok" : "R410A",
-                ["gaz_sarj_kg"] = tur == "kombi" ? null : (object)3.5m
+                ["gaz_sarj_kg"] = tur == "kombi" ? null : 3.5m
             }, null, null, KaydetSecenek.SessizSecenek);
         }
 
@@ -89,7 +89,7 @@ namespace UstaRota
         /// </summary>
         private static Kayit Teknisyen(Uygulama app)
         {
-            long id = app.Db.DegerTam("SELECT `id` FROM `teknisyen` WHERE `depo_id` IS NOT NULL AND `fgaz_belge_bitis` >= ? ORDER BY `id` LIMIT 1", new object[] { Tr.Bugun() });
+            long id = app.Db.DegerTam("SELECT `id` FROM `teknisyen` WHERE `depo_id` IS NOT NULL AND `fgaz_belge_bitis` >= ? ORDER BY `id` LIMIT 1", Tr.Bugun());
             if (id != 0L)
                 return app.Bul("teknisyen", id);
             long depo = app.Kaydet("depo", new Kayit
@@ -187,7 +187,7 @@ namespace UstaRota
                 Kayit t = Teknisyen(app);
                 long depo = t.Tam("depo_id");
                 // Uses the first part in the table. The tests assume at least one part exists.
-                long pid = app.Db.DegerTam("SELECT `id` FROM `parca` ORDER BY `id` LIMIT 1", Array.Empty<object>());
+                long pid = app.Db.DegerTam("SELECT `id` FROM `parca` ORDER BY `id` LIMIT 1");
                 Kayit[] Parcalar(decimal m) => new[] { Kalem("parca", "Test parçası", m, 100m, 0, pid) };
 
                 // Stocks 3 units into the van first so that the deduction of 2 cannot go below
@@ -279,7 +279,7 @@ namespace UstaRota
                 }, siparis.Id);
                 // 12 days with no customer notice is past the delay threshold this test relies on.
                 app.Dogrula(Ur.BilgiGecikti(app, app.Bul("parca_siparis", siparis.Id)), "12 gün bilgi verilmeyen iş \"bilgilendirme gecikti\" olmalı.");
-                long pid = app.Db.DegerTam("SELECT `id` FROM `parca` ORDER BY `id` LIMIT 1", Array.Empty<object>());
+                long pid = app.Db.DegerTam("SELECT `id` FROM `parca` ORDER BY `id` LIMIT 1");
                 // Falls back to 0 when there is no central depot. The stock check below then works
                 // against id 0.
                 long merkez = Ur.MerkezDepo(app).GetValueOrDefault();

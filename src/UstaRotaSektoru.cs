@@ -115,7 +115,7 @@ public sealed class UstaRotaSektoru : ArayuzSektoru
         d.KaydetOnce("tahsilat", (t, eski, app, _) => Ur.TahsilatOnce(t, eski, app));
         d.KaydetSonra("tahsilat", (t, eski, app, _) => Ur.TahsilatSonra(t, eski, app));
         // A payment with no service record passes null, so the refresh is not tied to record id 0.
-        d.SilSonra("tahsilat", (t, app) => Ur.TahsilYenile(app, t.Bos("servis_kaydi_id") ? (long?)null : t.Tam("servis_kaydi_id")));
+        d.SilSonra("tahsilat", (t, app) => Ur.TahsilYenile(app, t.Bos("servis_kaydi_id") ? null : t.Tam("servis_kaydi_id")));
         d.ListeKosul("tahsilat", app => Ur.TeknisyenKosul(app, "tahsil_eden_id"));
         d.SatirRengi("tahsilat", (k, _) => k.Metin("kasa_durumu") == "teknisyende" ? "sari" : null);
         d.KaydetOnce("gaz_kaydi", (g, eski, app, _) => Ur.GazOnce(g, eski, app));
