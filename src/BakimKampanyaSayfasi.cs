@@ -171,8 +171,8 @@ public static class BakimKampanyaSayfasi
             var eylem = Ui.Yatay(4);
             if (servis is not null)
             {
-                long bid = servis.Tam("id");
-                eylem.Children.Add(Ui.Baglanti(servis.Metin("servis_no"), () => Gezgin.Ac("servis_kaydi", bid)));
+                long servisId = servis.Tam("id");
+                eylem.Children.Add(Ui.Baglanti(servis.Metin("servis_no"), () => Gezgin.Ac("servis_kaydi", servisId)));
                 eylem.Children.Add(UrArayuz.DurumRozet(servis.Metin("durum")));
             }
             else

@@ -542,8 +542,8 @@ public static class Ur
         if (parcaId == 0) return;
         // Any row with a target adds and any row with a source subtracts. A transfer has both, so
         // it nets to zero in the part's total.
-        var giris = app.Db.DegerOndalik("SELECT COALESCE(SUM(CASE WHEN `hedef_depo_id` IS NOT NULL THEN `miktar` ELSE 0 END),0) - COALESCE(SUM(CASE WHEN `kaynak_depo_id` IS NOT NULL THEN `miktar` ELSE 0 END),0) FROM `stok_hareket` WHERE `parca_id` = ?", parcaId);
-        app.Db.Guncelle("parca", new Kayit { ["toplam_stok"] = Yuvarla(giris, 3) }, parcaId);
+        var stok = app.Db.DegerOndalik("SELECT COALESCE(SUM(CASE WHEN `hedef_depo_id` IS NOT NULL THEN `miktar` ELSE 0 END),0) - COALESCE(SUM(CASE WHEN `kaynak_depo_id` IS NOT NULL THEN `miktar` ELSE 0 END),0) FROM `stok_hareket` WHERE `parca_id` = ?", parcaId);
+        app.Db.Guncelle("parca", new Kayit { ["toplam_stok"] = Yuvarla(stok, 3) }, parcaId);
     }
 
     /// <summary>Çıkış/transfer hareketi bakiyeyi eksiye düşürüyorsa işlemi engeller (eksi stok izni kapalı depolarda).</summary>
@@ -1064,8 +1064,8 @@ public static class Ur
     /// <summary>Müşterinin bakiyesi: iptal dışı servis kayıtlarının toplamı − tahsilatlar.</summary>
     public static decimal MusteriBakiye(Uygulama app, long musteriId)
     {
-        var kesik = app.Db.DegerOndalik("SELECT COALESCE(SUM(`genel_toplam`),0) FROM `servis_kaydi` WHERE `musteri_id` = ? AND `durum` <> 'iptal'", musteriId);
+        var servisToplami = app.Db.DegerOndalik("SELECT COALESCE(SUM(`genel_toplam`),0) FROM `servis_kaydi` WHERE `musteri_id` = ? AND `durum` <> 'iptal'", musteriId);
         var tahsil = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `tahsilat` WHERE `musteri_id` = ?", musteriId);
-        return Yuvarla(kesik - tahsil, 2);
+        return Yuvarla(servisToplami - tahsil, 2);
     }
 }

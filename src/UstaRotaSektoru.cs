@@ -168,9 +168,9 @@ public sealed class UstaRotaSektoru : ArayuzSektoru
             yield return new EkranSenaryosu("sayfa-saha-tamamlanan", "s:saha", new { tek = bitmis });
         // A null value with a "!=" key asks for records where the field is set, so the scenario
         // gets a technician and a planned date to fill its parameters.
-        var tut = app.Listele("servis_kaydi", new Kosul { ["durum"] = "atolyede", ["teknisyen_id !="] = null, ["planlanan_tarih !="] = null }, "id ASC", 1).FirstOrDefault();
-        if (tut != null)
-            yield return new EkranSenaryosu("sayfa-saha-is-bitir", "s:saha", new { tek = tut.Tam("teknisyen_id"), tarih = tut.Metin("planlanan_tarih"), acik = tut.Id });
+        var atolyeIsi = app.Listele("servis_kaydi", new Kosul { ["durum"] = "atolyede", ["teknisyen_id !="] = null, ["planlanan_tarih !="] = null }, "id ASC", 1).FirstOrDefault();
+        if (atolyeIsi != null)
+            yield return new EkranSenaryosu("sayfa-saha-is-bitir", "s:saha", new { tek = atolyeIsi.Tam("teknisyen_id"), tarih = atolyeIsi.Metin("planlanan_tarih"), acik = atolyeIsi.Id });
         var cihaz = app.Db.DegerTam("SELECT `cihaz_id` FROM `servis_kaydi` WHERE `durum` IN ('teslim_edildi','kapandi') ORDER BY `teslim_tarihi` DESC LIMIT 1");
         if (cihaz != 0)
             yield return new EkranSenaryosu("sayfa-hizli-kayit-cihaz", "s:hizli-kayit", new { cihaz });
