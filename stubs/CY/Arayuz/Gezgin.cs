@@ -65,15 +65,7 @@ public static class Gezgin
     {
         if (Ozellikler(p) is not { } ozellikler) return null;
         var sonuc = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var (ad, deger) in ozellikler)
-            sonuc[ad] = deger switch
-            {
-                null => string.Empty,
-                DateTime t => t.ToString(t.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-                bool b => b ? "1" : "0",
-                IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-                _ => deger.ToString() ?? string.Empty,
-            };
+        foreach (var (ad, deger) in ozellikler) sonuc[ad] = Cevir.Metin(deger);
         return sonuc;
     }
 
@@ -114,7 +106,8 @@ public static class KayitIslemleri
         }
         catch (Hata h)
         {
-            app.Bildir("hata", h is DogrulamaHatasi d && d.Hatalar.Count > 0 ? string.Join(" ", d.Hatalar.Values) : h.Message);
+            // A DogrulamaHatasi's message is already its field messages joined.
+            app.Bildir("hata", h.Message);
             return false;
         }
     }
