@@ -103,6 +103,15 @@ public sealed class Db : IDisposable
     public Kayit? Satir(string sql, params object?[] p) => Satirlar(sql, p).FirstOrDefault();
     public List<long> KolonTam(string sql, params object?[] p) => Satirlar(sql, p).Select(s => Cevir.Tam(s.Values.FirstOrDefault())).ToList();
 
+    /// <summary>A plain INSERT of the given fields (no hooks); returns the new id.</summary>
+    internal long Ekle(string tablo, Kayit alanlar)
+    {
+        Sorgu(alanlar.Count == 0 ? $"INSERT INTO `{tablo}` DEFAULT VALUES"
+            : $"INSERT INTO `{tablo}` ({string.Join(", ", alanlar.Keys.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", alanlar.Keys.Select(_ => "?"))})",
+            [.. alanlar.Values]);
+        return DegerTam("SELECT last_insert_rowid()");
+    }
+
     /// <summary>A plain UPDATE of the given fields (no hooks).</summary>
     public void Guncelle(string tablo, Kayit alanlar, long id)
     {

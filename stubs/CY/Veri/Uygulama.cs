@@ -216,15 +216,9 @@ public sealed class Uygulama : IDisposable
                 k["kalan_tutar"] = Yuvarla(k.Ondalik("genel_toplam") - k.Ondalik("tahsil_edilen"));
             // 6. the row, its number and its lines
             if (eski == null && t.NumaraAlani != null && Cevir.NullVeyaBos(k[t.NumaraAlani])) k[t.NumaraAlani] = Numara(t);
-            var kolonlar = t.Kolonlar.Where(a => k.ContainsKey(a.Ad)).Select(a => a.Ad).ToList();
-            if (eski == null)
-            {
-                Db.Sorgu(kolonlar.Count == 0 ? $"INSERT INTO `{t.Ad}` DEFAULT VALUES"
-                    : $"INSERT INTO `{t.Ad}` ({string.Join(", ", kolonlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", kolonlar.Select(_ => "?"))})",
-                    [.. kolonlar.Select(a => k[a])]);
-                k.Id = Db.DegerTam("SELECT last_insert_rowid()");
-            }
-            else Db.Guncelle(t.Ad, new Kayit(kolonlar.ToDictionary(a => a, a => k[a])), k.Id);
+            var alanlar = Kolonlari(t, k);
+            if (eski == null) k.Id = Db.Ekle(t.Ad, alanlar);
+            else Db.Guncelle(t.Ad, alanlar, k.Id);
             if (satirlar != null && t.Kalemler is { } kt)
             {
                 var kv = Varlik(kt.Varlik);
@@ -232,9 +226,7 @@ public sealed class Uygulama : IDisposable
                 foreach (var s in satirlar)
                 {
                     s[kt.Baglanti] = k.Id;
-                    var sk = kv.Kolonlar.Where(a => s.ContainsKey(a.Ad)).Select(a => a.Ad).ToList();
-                    Db.Sorgu($"INSERT INTO `{kv.Ad}` ({string.Join(", ", sk.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", sk.Select(_ => "?"))})", [.. sk.Select(a => s[a])]);
-                    s.Id = Db.DegerTam("SELECT last_insert_rowid()");
+                    s.Id = Db.Ekle(kv.Ad, Kolonlari(kv, s));
                 }
             }
             // 7. after-save hooks
@@ -245,6 +237,9 @@ public sealed class Uygulama : IDisposable
         if (!secenek.Sessiz) Bildir("basari", Varlik(v).Etiket + " kaydedildi.");
         return sonuc;
     }
+
+    /// <summary>The record's values of the entity's stored fields.</summary>
+    static Kayit Kolonlari(VarlikTanimi t, Kayit k) => new(t.Kolonlar.Where(a => k.ContainsKey(a.Ad)).ToDictionary(a => a.Ad, a => k[a.Ad]));
 
     /// <summary>2 decimals, half away from zero (as the sector rounds).</summary>
     static decimal Yuvarla(decimal x) => decimal.Round(x, 2, MidpointRounding.AwayFromZero);
