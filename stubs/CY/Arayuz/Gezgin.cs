@@ -121,13 +121,20 @@ public static class Ileti
 {
     public static void Baglanti(string adres)
     {
+        if (!Ac(adres)) Gezgin.Uygulama?.Bildir("hata", "Bağlantı açılamadı: " + adres);
+    }
+
+    /// <summary>Hands a link or file to the program the system has for it; false when none opens it.</summary>
+    internal static bool Ac(string adres)
+    {
         try
         {
             Process.Start(new ProcessStartInfo(adres) { UseShellExecute = true });
+            return true;
         }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or PlatformNotSupportedException)
         {
-            Gezgin.Uygulama?.Bildir("hata", "Bağlantı açılamadı: " + adres);
+            return false;
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the maker's CY platform (CY.Belge): written from what UstaRota's code calls.
-using System.Diagnostics;
 using System.IO;
+using CY.Arayuz;
 using CY.Veri;
 using MigraDocCore.Rendering;
 using PdfSharpCore.Fonts;
@@ -22,15 +22,8 @@ public static class DisaAktar
         r.PdfDocument.Info.Title = yazici.Belge.Info.Title;
         r.PdfDocument.Info.Author = app.Ayar("firma_adi") ?? string.Empty;
         r.PdfDocument.Save(yol);
-        try
-        {
-            Process.Start(new ProcessStartInfo(yol) { UseShellExecute = true });
-        }
-        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or PlatformNotSupportedException)
-        {
-            // No program opens PDFs here: the file is still written, so say where it is.
-            app.Bildir("bilgi", "Belge kaydedildi: " + yol);
-        }
+        // No program opens PDFs here: the file is still written, so say where it is.
+        if (!Ileti.Ac(yol)) app.Bildir("bilgi", "Belge kaydedildi: " + yol);
         return yol;
     }
 
