@@ -242,8 +242,7 @@ internal class SayiAlani : StackPanel
 /// <summary>A money box: two decimals, shown with ₺.</summary>
 internal sealed class ParaAlani : SayiAlani
 {
-    public ParaAlani(string? etiket, decimal? deger) : base(etiket, deger, 2, null, false, "₺", null, null) =>
-        SabitBasamak = true;
+    public ParaAlani(string? etiket, decimal? deger) : base(etiket, deger, 2, null, false, "₺", null, null) { }
 }
 
 /// <summary>A labelled drop-down of <see cref="SecimOgesi"/>; <see cref="SeciliDeger"/> is null when nothing (or the empty line) is chosen.</summary>
